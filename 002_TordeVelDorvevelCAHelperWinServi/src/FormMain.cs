@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -82,7 +83,7 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
                                 // loaded, even an empty one, is not fetched again here.
                                 if (usbkeyList == null)
                                 {
-                                    string url = "http://203.0.113.10:9101/getCacomp";
+                                    string url = ConfigurationManager.AppSettings["ApiUrl"] + "/getCacomp";
                                     var resStr = "";
                                     // Blocks until the request finishes. It returns false on a
                                     // non-success status or an exception, and then resStr holds
