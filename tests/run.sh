@@ -6,7 +6,7 @@ client=001_TordeVeldorvevelCAHelperWinClien
 [ -f "$client/node_modules/jquery/package.json" ] || (cd "$client" && npm ci --no-audit --no-fund)
 dotnet build CAHelper.sln -nologo -v q
 export MONO_IOMAP=all LANG=C.UTF-8 PATH="$PWD/out/stubs:$PATH"
-runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
+runner=out/tests/xunit.console.exe
 xml=out/tests/results.xml
 if [ -z "${DISPLAY:-}" ]; then
   set -- xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" out/tests/CAHelper.Tests.dll -parallel none -xml "$xml" "$@"

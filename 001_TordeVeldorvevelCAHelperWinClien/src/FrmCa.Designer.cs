@@ -23,7 +23,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient {
         /// 使用代码编辑器修改此方法的内容。
         /// </summary>
         private void InitializeComponent() {
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FrmAbout));
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FrmCa));
             this.SuspendLayout();
             // 
             // FrmCa

@@ -1,7 +1,6 @@
 using TordeVel.dorvevel.CAHelper.WinClient.Base;
 using TordeVel.dorvevel.CAHelper.WinClient.BLL;
 using TordeVel.dorvevel.CAHelper.WinClient.Models;
-using TordeVel.dorvevel.CAHelper.WinClient.UI;
 using TordeVel.dorvevel.CAHelper.WinClient.Utils;
 using MiniBlinkPinvoke;
 using Newtonsoft.Json;

@@ -9,9 +9,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using Interop.WEBNETLib;
-using TordeVel.dorvevel.CAHelper.WinClient.Log;
-using TordeVel.dorvevel.CAHelper.WinClient.Log.StaticFile;
 using TordeVel.dorvevel.CAHelper.WinClient.Models;
 using TordeVel.dorvevel.CAHelper.WinClient.Utils;
 using MiniBlinkPinvoke;
@@ -899,21 +896,6 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 test_content = "";
             });
             ts.Start();
-        }
-
-        /// <summary>
-        /// Resolves serialized type names only against the assembly that defines MdData and ignores
-        /// the assembly name in the stream.
-        /// </summary>
-        private sealed class MdDataBinder : SerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                Type type = typeof(MdData).Assembly.GetType(typeName);
-                if (type == null)
-                    throw new SerializationException($"不允许的类型：{typeName}");
-                return type;
-            }
         }
     }
 }

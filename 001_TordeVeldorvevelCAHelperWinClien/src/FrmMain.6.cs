@@ -18,7 +18,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
     {
         private bool GetDownloadedInfo(bool isForce)
         {
-			if (!mWeb.PageLoaded) {
+			if (!mb.PageLoaded) {
 				Log("JS页面未加载完！");
 				return false;
 			}
@@ -53,7 +53,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 };
             }
 
-			CASoftware tmpCASoftware = null;
+			MdCASoftware tmpCASoftware = null;
 			if (mCurrentUsbKey == null)
 			{
 				mInvokeCS.deviceCasoftware = null;
@@ -88,7 +88,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 							if (tmpJsvData != null && tmpJsvData.data.Count > 0)
 							{
 								Thread.Sleep(2000); 
-								this.mWeb.Invoke(new Action(() => { this.mWeb.InvokeJS("showCA(1);changeCa2progressIndex(1);showCA2ProgressInfo('" + Uri.EscapeDataString("驱动下载中")+ "');"); }));												
+								this.mb.Invoke(new Action(() => { this.mb.InvokeJS("showCA(1);changeCa2progressIndex(1);showCA2ProgressInfo('" + Uri.EscapeDataString("驱动下载中")+ "');"); }));												
 								
 								foreach (var jsVersionFile in tmpJsvData.data)
 								{
@@ -158,7 +158,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                             }                                           
                                             
                                             Thread.Sleep(2000);
-                                            this.mWeb.Invoke(new Action(() => { this.mWeb.InvokeJS("showCA(1);showCA2ProgressInfo('" + Uri.EscapeDataString("驱动安装中") + "');"); }));
+                                            this.mb.Invoke(new Action(() => { this.mb.InvokeJS("showCA(1);showCA2ProgressInfo('" + Uri.EscapeDataString("驱动安装中") + "');"); }));
 
                                             if (tmpSign == mDownloadTaskSign)
                                             {
@@ -188,6 +188,8 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                     {
                                                         Log("安装记录：" + tmpRecordStr);
                                                     }
+                                                    mIsCurrentDownloaded = true;
+                                                    saveCASoftware(mCurrnetCASoftware);
                                                 }
                                             }
                                             else Log("安装已取消！");
@@ -207,11 +209,11 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 						}
 						tmpJsonStr = "";
 					}
-					this.mWeb.Invoke(new Action(() => {
+					this.mb.Invoke(new Action(() => {
 						try {
 							var t1 = string.IsNullOrEmpty(mCurrentUsbKey?.ShortName) ? "" : Uri.EscapeDataString(mCurrentUsbKey?.ShortName);
 							var t2 = tmpClient.Length == 0 ? Uri.EscapeDataString(mCurrentUsbKey?.ShortName+"驱动") : Uri.EscapeDataString(tmpClient);
-							this.mWeb.InvokeJS("showCA(2);showCAInfo('" + t1 + "','" + t2 +"');");
+							this.mb.InvokeJS("showCA(2);showCAInfo('" + t1 + "','" + t2 +"');");
 						} catch {						
 						}
 					}));
@@ -225,15 +227,15 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 				
 		private static bool IsPathUnder(string baseDir, string path)
 		{
-			string tmpBase = Path.GetFullPath(baseDir).TrimEnd('\\') + "\\";
+			string tmpBase = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			string tmpFull = Path.GetFullPath(path);
-			if (!tmpFull.EndsWith("\\")) tmpFull += "\\";
+			if (!tmpFull.EndsWith(Path.DirectorySeparatorChar.ToString())) tmpFull += Path.DirectorySeparatorChar;
 			return tmpFull.StartsWith(tmpBase, StringComparison.OrdinalIgnoreCase);
 		}
 
 		private void refreshCaSoftwareBar(string caname, string caclient){
-			this.mWeb.Invoke(new Action(() => { 
-				mWeb.InvokeJS("showCA(2);showCAInfo('"+caname+"','"+caclient+"')");
+			this.mb.Invoke(new Action(() => { 
+				mb.InvokeJS("showCA(2);showCAInfo('"+caname+"','"+caclient+"')");
 			}));
 		}
 		

@@ -405,7 +405,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                         companyCode = item.SelectSingleNode("companyCode")?.InnerText,
                                         companyName = item.SelectSingleNode("companyName")?.InnerText,
                                         sourcePath = item.SelectSingleNode("sourcePath")?.InnerText,
-                                        shortcutName = item.SelectSingleNode("sourcePath")?.InnerText,
+                                        shortcutName = item.SelectSingleNode("shortcutName")?.InnerText,
                                         uninstallName = item.SelectSingleNode("uninstallName")?.InnerText
                                     });
                                 }
@@ -440,7 +440,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                         companyCode = item.SelectSingleNode("companyCode")?.InnerText,
                                         companyName = item.SelectSingleNode("companyName")?.InnerText,
                                         sourcePath = item.SelectSingleNode("sourcePath")?.InnerText,
-                                        shortcutName = item.SelectSingleNode("sourcePath")?.InnerText,
+                                        shortcutName = item.SelectSingleNode("shortcutName")?.InnerText,
                                         uninstallName = item.SelectSingleNode("uninstallName")?.InnerText
                                     });
                                 }

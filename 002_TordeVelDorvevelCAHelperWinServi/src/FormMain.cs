@@ -57,7 +57,7 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
             Hide();
             this.WindowState = FormWindowState.Minimized;
             //防止重复启动
-            Process[] p = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
+            Process[] p = ProcessHelper.GetProcessesByName(Path.GetFileName(Application.ExecutablePath));
             // Another process with this name means an instance is already running. Setting isEixt
             // first lets the Close below pass FormClosing.
             if (p == null || p.Length > 1)
@@ -154,7 +154,7 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
                             if (usbkeyList != null && usbkeyList.Count > 0)
                             {
                                 //查看CA助手软件是否已在运行
-                                Process[] processes = Process.GetProcessesByName("xwinclient");
+                                Process[] processes = ProcessHelper.GetProcessesByName("xwinclient");
                                 // USB devices are scanned only while the client is not running, so
                                 // an open client is never started a second time.
                                 if (processes == null || processes.Length == 0)
@@ -208,7 +208,7 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
                                         {
                                             // The client is expected next to this executable. If
                                             // it is missing, nothing starts and nothing is logged.
-                                            string exeName = AppDomain.CurrentDomain.BaseDirectory + "\\xwinclient.exe";
+                                            string exeName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xwinclient.exe");
                                             if (File.Exists(exeName))
                                             {
                                                 Process.Start(exeName);

@@ -44,6 +44,8 @@ namespace MiniBlinkPinvoke
             Controls.Add(mPage);
             Controls.Add(mLog);
             Controls.Add(mInput);
+            // Mono leaves the page box at one line when the browser was laid out before the box had its handle.
+            mPage.HandleCreated += (s, e) => BeginInvoke(new Action(PerformLayout));
             mInput.KeyDown += (s, e) =>
             {
                 if (e.KeyCode != Keys.Enter) return;

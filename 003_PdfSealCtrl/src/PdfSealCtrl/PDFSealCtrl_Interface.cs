@@ -19,7 +19,7 @@ namespace PdfSealCtrl
 		void GetInterfacceSafyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions);
 
 		[PreserveSig]
-		void SetInterfaceSafetyOptions(int riid, int dwOptionsSetMask, int dwEnabledOptions);
+		int SetInterfaceSafetyOptions(ref Guid riid, int dwOptionsSetMask, int dwEnabledOptions);
 	}
 
     /// <summary>

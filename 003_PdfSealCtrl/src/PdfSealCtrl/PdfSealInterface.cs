@@ -116,59 +116,59 @@ namespace PdfSealCtrl
 
         #endregion
 
-        public bool Brivetor_OpenPDF( string strPdfPath )
+        public bool Infosec_OpenPDF( string strPdfPath )
         {
             return PDFSESignature.OpenPdf( strPdfPath );
         }
 
-        public void Brivetor_ClosePDF()
+        public void Infosec_ClosePDF()
         {
             PDFSESignature.ClosePdf();
         }
 
-        public bool Brivetor_PdfIsOpened()
+        public bool Infosec_PdfIsOpened()
         {
             return PDFSESignature.PdfIsOpened();
         }
 
-        public int Brivetor_SignSeal( string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string imgPath, int isRsa, int isMulSign, int fileSize )
+        public int Infosec_SignSeal( string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string imgPath, int isRsa, int isMulSign, int fileSize )
         {
             return PDFSESignature.SignSeal( strSignedPdfPath, strSignCert, iPage, iPosX, iPoxY, imgPath, isRsa,  isMulSign,  fileSize );
         }
 
-        public int Brivetor_SignPkcs7( string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string imgPath, int isRsa, int isMulSign, int fileSize )
+        public int Infosec_SignPkcs7( string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string imgPath, int isRsa, int isMulSign, int fileSize )
         {
             return PDFSESignature.SignPkcs7( strSignedPdfPath, strSignCert, iPage, iPosX, iPoxY, imgPath, isRsa, isMulSign, fileSize );
         }
 
-        public int Brivetor_GetSealCount()
+        public int Infosec_GetSealCount()
         {
             return PDFSESignature.GetSealCount();
         }
 
-        public string Brivetor_GetSignFieldName( int iIndex )
+        public string Infosec_GetSignFieldName( int iIndex )
         {
             return PDFSESignature.GetSignatureName( iIndex );
         }
 
-        public uint Brivetor_GetSealPostion( string name, ref int ipage, ref float fbottom, ref float fleft, ref float fwidth, ref float fheight )
+        public uint Infosec_GetSealPostion( string name, ref int ipage, ref float fbottom, ref float fleft, ref float fwidth, ref float fheight )
         {
             return PDFSESignature.GetSealPostion( name, ref ipage, ref fbottom, ref fleft, ref fwidth, ref fheight );
         }
 
-        public int Brivetor_VerifySign( string fieldName, bool isVerifyUI )
+        public int Infosec_VerifySign( string fieldName, bool isVerifyUI )
         {
             return PDFSESignature.Verify( fieldName, isVerifyUI );
         }
 
-        public string Brivetor_GetDiffData( string fieldName, ref uint iRet )
+        public string Infosec_GetDiffData( string fieldName, ref uint iRet )
         {
             string diffDatastr = "";
             iRet = PDFSESignature.GetDiffData( fieldName, ref diffDatastr );
             return diffDatastr;
         }
 
-        public int Brivetor_RevokeSign( string strPdfFile, string fieldName )
+        public int Infosec_RevokeSign( string strPdfFile, string fieldName )
         {
             if( PDFSESignature.PdfIsOpened() ) PDFSESignature.ClosePdf();
             if( PDFSESignature.IsEdgeSeal( strPdfFile, fieldName ) )
@@ -178,33 +178,33 @@ namespace PdfSealCtrl
             return ( PDFSESignature.DeleteSeal( strPdfFile, fieldName, 0 ) );
         }
 
-        public string Brivetor_GetSignCert( string fieldName )
+        public string Infosec_GetSignCert( string fieldName )
         {
             string cert = "";
             PDFSESignature.GetSignCert( fieldName, ref cert );
             return cert;
         }
 
-        public void Brivetor_SetServerIPAddr( string strIPAddr, uint ulPort )
+        public void Infosec_SetServerIPAddr( string strIPAddr, uint ulPort )
         {
             PDFSESignature.SetServerIPAddr( strIPAddr, ulPort );
         }
 
-        public string Brivetor_GetSealFromSvr( string strUsrCert, ref int iRet )
+        public string Infosec_GetSealFromSvr( string strUsrCert, ref int iRet )
         {
             string retSeal = "";
             iRet = PDFSESignature.GetSealDataFromSvr( strUsrCert, ref retSeal );
             return retSeal;
         }
 
-        public string Brivetor_GetPicFromSeal( string strSealData, ref int iRet )
+        public string Infosec_GetPicFromSeal( string strSealData, ref int iRet )
         {
             string imgData = "";
             iRet = PDFSESignature.GetPicFromSeal( strSealData, ref imgData );
             return imgData;
         }
 
-        public int Brivetor_AddEdgeSeal( string strInPdfPath, string strOutPdfPath, string strSealData, string strCertData, int isRsa, int isPkcs7 )
+        public int Infosec_AddEdgeSeal( string strInPdfPath, string strOutPdfPath, string strSealData, string strCertData, int isRsa, int isPkcs7 )
         {
             int iRet = PDFSESignature.AddEdgeImage( strInPdfPath, strOutPdfPath, strSealData );
             if( iRet != 0 )
@@ -212,135 +212,135 @@ namespace PdfSealCtrl
                 File.Delete( strOutPdfPath );
                 return iRet;
             }
-            Brivetor_OpenPDF( strOutPdfPath );
+            Infosec_OpenPDF( strOutPdfPath );
             iRet = PDFSESignature.SignEdgeSeal( strInPdfPath, strSealData, strCertData, isRsa );
-            Brivetor_ClosePDF();
+            Infosec_ClosePDF();
             File.Delete( strOutPdfPath );
             return iRet;
         }
 
-        public int Brivetor_GetSignType( string fieldName )
+        public int Infosec_GetSignType( string fieldName )
         {
             return PDFSESignature.GetSignType( fieldName );
         }
 
-        public int Brivetor_ShedCryptDocument( string strPdfPath )
+        public int Infosec_ShedCryptDocument( string strPdfPath )
         {
             return PDFSESignature.ShedCryptDocument( strPdfPath );
         }
 
-        public int Brivetor_SetTextWaterMark( string strPdfPath, string strWaterMarkText, int iPage, float fLeft, float fBottom, int iFontSize, int iColor, int iRotation )
+        public int Infosec_SetTextWaterMark( string strPdfPath, string strWaterMarkText, int iPage, float fLeft, float fBottom, int iFontSize, int iColor, int iRotation )
         {
             return PDFSESignature.SetTextWaterMark( strPdfPath, strWaterMarkText, iPage, fLeft, fBottom, iFontSize, iColor, iRotation );
         }
 
-        public int Brivetor_SetImageWaterMark( string strPdfPath, int iPage, string strImageData, float fLeft, float fBottom )
+        public int Infosec_SetImageWaterMark( string strPdfPath, int iPage, string strImageData, float fLeft, float fBottom )
         {
             return PDFSESignature.SetImageWaterMark( strPdfPath, iPage, strImageData, fLeft, fBottom );
         }
 
-        public string Brivetor_GetSignInfo( string strPath, ref uint ulErrCode )
+        public string Infosec_GetSignInfo( string strPath, ref uint ulErrCode )
         {
             return PDFSESignature.GetSignInfo( strPath, ref ulErrCode );
         }
 
-        public string Brivetor_GetSealInfo( ref uint ulErrCode )
+        public string Infosec_GetSealInfo( ref uint ulErrCode )
         {
             return PDFSESignature.GetSealInfo( ref ulErrCode );
         }
 
-        public uint Brivetor_FindByKeyword( string strPath, string strKeyword, ref int iPage, ref int iPosX, ref int iPosY )
+        public uint Infosec_FindByKeyword( string strPath, string strKeyword, ref int iPage, ref int iPosX, ref int iPosY )
         {
             return PDFSESignature.FindByKeyword( strPath, strKeyword, ref iPage, ref iPosX, ref iPosY );
         }
 
-        public int Brivetor_IsHasWord( int iPage, int iLeft, int iBottom, int iRight, int iTop )
+        public int Infosec_IsHasWord( int iPage, int iLeft, int iBottom, int iRight, int iTop )
         {
             return PDFSESignature.IsHasWordInArea( iPage, iLeft, iBottom, iRight, iTop );
         }
 
-        public string Brivetor_GetSigner( string fieldName )
+        public string Infosec_GetSigner( string fieldName )
         {
             return PDFSESignature.GetSignerStr( fieldName );
         }
 
-        public string Brivetor_GetSignTime( string fieldName )
+        public string Infosec_GetSignTime( string fieldName )
         {
             return PDFSESignature.GetSignStrTime( fieldName );
         }
 
-        public int Brivetor_AddTextAnnotation( string strPdfPath, int iPage, int iXPos, int iYPos, string strAnnotation, string strAuthor, string fontName, float fontSize, int fontStyle, string fontColor, string backColor, int iAlpha, bool bHasBorder, int iRadius )
+        public int Infosec_AddTextAnnotation( string strPdfPath, int iPage, int iXPos, int iYPos, string strAnnotation, string strAuthor, string fontName, float fontSize, int fontStyle, string fontColor, string backColor, int iAlpha, bool bHasBorder, int iRadius )
         {
             return PDFSESignature.AddTextAnnotation( strPdfPath, iPage, iXPos, iYPos, strAnnotation, strAuthor, fontName, fontSize, fontStyle, fontColor, backColor, iAlpha, bHasBorder, iRadius );
         }
 
-        public string Brivetor_GetPdfDataFromServer( string strSessionID, ref uint iRet )
+        public string Infosec_GetPdfDataFromServer( string strSessionID, ref uint iRet )
         {
             return PDFSESignature.GetPdfDataFromServer( strSessionID, ref iRet );
         }
 
-        public string Brivetor_GetSignedPdfFromServer( string strSessionID, ref uint iRet )
+        public string Infosec_GetSignedPdfFromServer( string strSessionID, ref uint iRet )
         {
             return PDFSESignature.GetSignedPdfFromServer( strSessionID, ref iRet );
         }
 
-        public string Brivetor_GetPdfDiffDataFromServer( string strSessionID, uint iSignedNum, ref uint iSignCount, ref uint iRet )
+        public string Infosec_GetPdfDiffDataFromServer( string strSessionID, uint iSignedNum, ref uint iSignCount, ref uint iRet )
         {
             return PDFSESignature.GetPdfDiffDataFromServer( strSessionID, iSignedNum, ref iSignCount, ref iRet );
         }
 
-        public string Brivetor_GetPermissionIDFromServer( string strSessionID, uint iSignedNum, ref UInt64 iPermissionID, ref uint iRet )
+        public string Infosec_GetPermissionIDFromServer( string strSessionID, uint iSignedNum, ref UInt64 iPermissionID, ref uint iRet )
         {
             return PDFSESignature.GetPermissionIDFromServer( strSessionID, iSignedNum, ref iPermissionID, ref iRet );
         }
 
-        public uint Brivetor_SaveDiffDataToServer( string strSessionID, string strIncreaseID, string strDiffData, string strStamperInfo )
+        public uint Infosec_SaveDiffDataToServer( string strSessionID, string strIncreaseID, string strDiffData, string strStamperInfo )
         {
             return PDFSESignature.SaveDiffDataToServer( strSessionID, strIncreaseID, strDiffData, strStamperInfo );
         }
 
-        public uint Brivetor_RegisterCSign( string strPdfUrl, string strSessionID, uint iIsUkey, string strIDNum, string strSignCoordinate, string strKeyword, uint iTimeout, string strPdfHash, string strCallback )
+        public uint Infosec_RegisterCSign( string strPdfUrl, string strSessionID, uint iIsUkey, string strIDNum, string strSignCoordinate, string strKeyword, uint iTimeout, string strPdfHash, string strCallback )
         {
             return PDFSESignature.RegisterCSign( strPdfUrl, strSessionID, iIsUkey, strIDNum, strSignCoordinate, strKeyword, iTimeout, strPdfHash, strCallback );
         }
 
-        public string Brivetor_GetSignerInfo( string strSealID, string strSessionID, ref uint iRet )
+        public string Infosec_GetSignerInfo( string strSealID, string strSessionID, ref uint iRet )
         {
             return PDFSESignature.GetSignerInfo( strSealID, strSessionID, ref iRet );
         }
 
-        public string Brivetor_GetIncreaseID( string strSignerInfo, uint iIndex, ref uint iRet )
+        public string Infosec_GetIncreaseID( string strSignerInfo, uint iIndex, ref uint iRet )
         {
             return PDFSESignature.GetIncreaseID( strSignerInfo, iIndex, ref iRet );
         }
 
-        public uint Brivetor_SignByServer( string strSessionID, string strPermissionID, string strSealID )
+        public uint Infosec_SignByServer( string strSessionID, string strPermissionID, string strSealID )
         {
             return PDFSESignature.SignByServer( strSessionID, strPermissionID, strSealID );
         }
 
-        public string Brivetor_GetIncreaseDataID( string strSessionID, string strCertSN, ref uint iRet )
+        public string Infosec_GetIncreaseDataID( string strSessionID, string strCertSN, ref uint iRet )
         {
             return PDFSESignature.GetIncreaseDataID( strSessionID, strCertSN, ref iRet );
         }
 
-        public uint Brivetor_ReleasePermission( string strSessionID, UInt64 strPermissionID )
+        public uint Infosec_ReleasePermission( string strSessionID, UInt64 strPermissionID )
         {
             return PDFSESignature.ReleasePermission( strSessionID, strPermissionID );
         }
 
 
-        public string Brivetor_GetErrCode( uint iErrCode )
+        public string Infosec_GetErrCode( uint iErrCode )
         {
             return PDFSESignature.GetErrCode( iErrCode );
         }
 
-        public int Brivetor_FindBookmark( string strBookMark, ref int iPage, ref float fPosX, ref float fPosY )
+        public int Infosec_FindBookmark( string strBookMark, ref int iPage, ref float fPosX, ref float fPosY )
         {
             return PDFSESignature.FindBookmark( strBookMark, ref iPage, ref fPosX, ref fPosY );
         }
 
-        public int Brivetor_AddBookmark( string strPdfPath, string strRootBookMark, string strBookMark, int iPage, float fPosX, float fPosY )
+        public int Infosec_AddBookmark( string strPdfPath, string strRootBookMark, string strBookMark, int iPage, float fPosX, float fPosY )
         {
             return PDFSESignature.AddBookmark( strPdfPath, strRootBookMark, strBookMark, iPage, fPosX, fPosY );
         }

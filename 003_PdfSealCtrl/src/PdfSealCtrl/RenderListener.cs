@@ -25,8 +25,8 @@ namespace PdfSealCtrl
         public int result;
 
         /// <summary>
-        /// Keyword state is static, so it is shared by every instance and persists between
-        /// documents.
+        /// Keyword state is static, so it is shared by every instance; SetKeyword starts a new
+        /// search.
         /// </summary>
         private static int x = 0, y = 0;
         private static int tempX = 0, tempY = 0;
@@ -73,6 +73,30 @@ namespace PdfSealCtrl
             if (text.Trim() == "" || text == "\t")
             {
                 return;
+            }
+
+            // Keyword search: a whole match in this fragment, or the end of a match begun in an
+            // earlier fragment, gives the baseline start of the keyword's first character.
+            if (strKeyword != null && !bFind)
+            {
+                System.util.RectangleJ baseRect = textRenderInfo.GetBaseline().GetBoundingRectange();
+                int iMatch = Match(strKeyword, text);
+                if (iMatch == 1 && bStart)
+                {
+                    tempX = (int)baseRect.X;
+                    tempY = (int)baseRect.Y;
+                }
+                if (iMatch == 2)
+                {
+                    tempX = (int)baseRect.X + GetSpace(strKeyword, textRenderInfo);
+                    tempY = (int)baseRect.Y;
+                }
+                if (iMatch == 0 || iMatch == 2)
+                {
+                    x = tempX;
+                    y = tempY;
+                    bFind = true;
+                }
             }
 
             textRenderInfo.GetFillColor();
@@ -231,6 +255,8 @@ namespace PdfSealCtrl
         public void SetKeyword(string keyword)
         {
             strKeyword = keyword;
+            bFind = false;
+            patrPos = 0;
         }
     }
 }

@@ -26,11 +26,11 @@ namespace PdfSealCtrl
             // Uses only the first widget of the field; a missing field name makes GetFieldItem
             // return null and this line throw.
             PdfDictionary fieldDictionary = reader.AcroFields.GetFieldItem(signatureName).GetMerged(0);
-            PdfDictionary appearanceDictionary = fieldDictionary.GetAsDict(PdfName.AP);
+            PdfDictionary appearanceDictionary = fieldDictionary.GetAsDict(PdfName.Ap);
 
             // The /N entry is the normal appearance; /R and /D variants are ignored.
             PdfStream stream = appearanceDictionary.GetAsStream(PdfName.N);
-            PdfDictionary resources = stream.GetAsDict(PdfName.RESOURCES);
+            PdfDictionary resources = stream.GetAsDict(PdfName.Resources);
 
             PdfContentStreamProcessor processor = new PdfContentStreamProcessor(listener);
             processor.ProcessContent(ContentByteUtils.GetContentBytesFromContentObject(stream), resources);
