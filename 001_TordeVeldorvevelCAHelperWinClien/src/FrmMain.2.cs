@@ -291,7 +291,8 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 this.showAlert("系统提示", "当前已是最新版本！", null);
                 return;
             }
-            var cFileName = Application.StartupPath + "\\xwinupgrade.exe";
+            // Path.Combine：Mono 启动程序时不映射路径中的 "\"，更新程序须知道自己所在的目录
+            var cFileName = Path.Combine(Application.StartupPath, "xwinupgrade.exe");
 
             // 否则就开启 
             if (File.Exists(cFileName))

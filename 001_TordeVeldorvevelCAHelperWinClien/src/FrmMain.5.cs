@@ -144,7 +144,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
             }
             else
             {
-                string[] idArray = ids.Trim(",".ToCharArray()).Split(',');
+                string[] idArray = ids.Trim(",".ToCharArray()).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (idArray.Length > 0)
                 {
                     testActionRunning = true;

@@ -57,13 +57,17 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
         {
             //本程序写入时不重新加载
             if (BaseData.DdIsWriting) return;
-            try
+            //Mono同时派发一次写入的多个事件，逐个加载
+            lock (watcher)
             {
-                initXmlDB();
-            }
-            catch (Exception ex)
-            {
-                this.Log("数据库加载异常：" + ex.Message);
+                try
+                {
+                    initXmlDB();
+                }
+                catch (Exception ex)
+                {
+                    this.Log("数据库加载异常：" + ex.Message);
+                }
             }
         }
 

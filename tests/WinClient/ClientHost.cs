@@ -57,6 +57,8 @@ namespace CAHelper.Tests.WinClient
                 typeof(FrmMain).GetField("isExit", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, true);
                 Form.Close();
             }));
+            // The process would end here: its watcher of Interop.db.dll goes with it.
+            ((System.IO.FileSystemWatcher)typeof(FrmMain).GetField("watcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form))?.Dispose();
             return mMain.Join(10000);
         }
     }
