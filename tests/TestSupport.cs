@@ -31,11 +31,12 @@ namespace CAHelper.Tests
         }
 
         /// <summary>
-        /// Starts a program of the suite under Mono, as the README does.
+        /// Starts a program of the suite under Mono, as the README does; output: its standard
+        /// output and error are to be read.
         /// </summary>
-        public static Process StartMono(string exe, string args = "", string usbDevices = null)
+        public static Process StartMono(string exe, string args = "", string usbDevices = null, bool output = false)
         {
-            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false };
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = output, RedirectStandardError = output };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (usbDevices != null) info.EnvironmentVariables["USB_DEVICES"] = usbDevices;
             return Process.Start(info);

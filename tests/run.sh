@@ -13,7 +13,12 @@ if [ -z "${DISPLAY:-}" ]; then
 else
   set -- mono "$runner" out/tests/CAHelper.Tests.dll -parallel none -xml "$xml" "$@"
 fi
-rc=0; "$@" || rc=$?
+# A hung test must not take CI's whole time: the run is stopped after 20 minutes.
+rm -f "$xml"; rc=0; timeout -k 30 1200 "$@" || rc=$?
+if [ "$rc" -eq 124 ] || [ "$rc" -eq 137 ]; then
+  echo "tests: the xunit run was stopped after 20 minutes: a test hangs" >&2
+  exit "$rc"
+fi
 python3 - "$xml" <<'PY'
 import sys, xml.etree.ElementTree as ET
 a = ET.parse(sys.argv[1]).getroot().find("assembly")

@@ -59,11 +59,12 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
             //防止重复启动
             Process[] p = ProcessHelper.GetProcessesByName(Path.GetFileName(Application.ExecutablePath));
             // Another process with this name means an instance is already running. Setting isEixt
-            // first lets the Close below pass FormClosing.
+            // first lets the Close below pass FormClosing. Close runs once the form is up: a form
+            // closed inside Load cannot be shown by Application.Run under Mono.
             if (p == null || p.Length > 1)
             {
                 this.isEixt = true;
-                this.Close();
+                this.BeginInvoke(new Action(this.Close));
             }
             else
             {

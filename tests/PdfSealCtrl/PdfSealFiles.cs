@@ -42,10 +42,12 @@ namespace CAHelper.Tests.PdfSealCtrl
                     if (page > 1) doc.NewPage();
                     cb.BeginText();
                     cb.SetFontAndSize(bf, 12);
-                    cb.ShowTextAligned(Element.ALIGN_LEFT, page == 1 ? "Contract text" : "Please sign here: KEYWORD", 100, 700, 0);
+                    cb.ShowTextAligned(Element.ALIGN_LEFT, page == 1 ? "Contract text" : "Kindly sign here: KEYWORD", 100, 700, 0);
                     cb.EndText();
                     root = new PdfOutline(root, new PdfDestination(PdfDestination.XYZ, 72, 720 - page, 0), "Chapter" + page);
                 }
+                // /XYZ null null 0: keeps the position
+                new PdfOutline(cb.RootOutline, new PdfDestination(PdfDestination.XYZ, -1, -1, 0), "KeepPosition");
                 doc.Close();
             }
             using (Bitmap bmp = new Bitmap(60, 40))

@@ -19,7 +19,7 @@ namespace CAHelper.Tests.PdfSealCtrl
         const int ISENCRYPTED = 0x60001001, IMAGE_DATA = 0x60001002, NOOPENED = 0x60001003, FIELD_NOEXIST = 0x60001004,
             SEAL_NOTLAST = 0x60001006, PAGE_NOTENOUGH = 0x6000100C, EDGESEAL_REVOKE = 0x6000100E, KEYWORD_NOTEXIST = 0x60001010,
             SEAL_INVALID = 0x60001011, TEXTWATER_FONTSIZE = 0x60001014, STREAM_OPEN = 0x60001016, BASE64_INVALID = 0x60001019,
-            CERTTIME_OVERRANGE = 0x6000101A, BOOKMARK_NOTEXIST = 0x6000101D;
+            CERTTIME_OVERRANGE = 0x6000101A, SIGNCERT_NOTEXIST = 0x6000101C, BOOKMARK_NOTEXIST = 0x6000101D;
 
         readonly PdfSealFiles f;
         readonly PdfSealInterface ctrl = new PdfSealInterface();
@@ -81,6 +81,8 @@ namespace CAHelper.Tests.PdfSealCtrl
             Assert.Equal(NOOPENED, ctrl.Infosec_SignSeal(f.Path2("x.pdf"), f.Cert, 1, 0, 0, f.Seal, 1, 0, 8192));
             Assert.Equal(PAGE_NOTENOUGH, Sign(f.Pdf, f.Path2("x.pdf"), page: 3));
             Assert.Equal(CERTTIME_OVERRANGE, Sign(f.Pdf, f.Path2("x.pdf"), cert: f.ExpiredCert));
+            Assert.Equal(SIGNCERT_NOTEXIST, Sign(f.Pdf, f.Path2("x.pdf"), cert: ""));
+            Assert.Equal("签名证书不存在", ctrl.Infosec_GetErrCode(SIGNCERT_NOTEXIST));
             Assert.Equal(IMAGE_DATA, ctrl.Infosec_SignSeal(f.Path2("x.pdf"), f.Cert, 1, 0, 0, f.Pdf, 1, 0, 8192));
             Assert.False(File.Exists(f.Path2("x.pdf")));
         }
@@ -189,6 +191,9 @@ namespace CAHelper.Tests.PdfSealCtrl
             Assert.Equal(0, ctrl.Infosec_FindBookmark("Added", ref page, ref x, ref y));
             Assert.Equal(new float[] { 2, 50, 60 }, new[] { page, x, y });
             Assert.Equal(BOOKMARK_NOTEXIST, ctrl.Infosec_FindBookmark("Added2", ref page, ref x, ref y));
+            Assert.Equal("印章书签不存在", ctrl.Infosec_GetErrCode(BOOKMARK_NOTEXIST));
+            Assert.Equal(0, ctrl.Infosec_FindBookmark("KeepPosition", ref page, ref x, ref y));
+            Assert.Equal(new float[] { 2, 0, 0 }, new[] { page, x, y });
         }
 
         [Fact]
@@ -197,7 +202,7 @@ namespace CAHelper.Tests.PdfSealCtrl
             int page = 0, x = 0, y = 0;
             Assert.Equal(0u, ctrl.Infosec_FindByKeyword(f.Pdf, "KEYWORD", ref page, ref x, ref y));
             Assert.Equal(2, page);
-            Assert.InRange(x, 150, 260);     // after "Please sign here: " starting at 100
+            Assert.InRange(x, 150, 260);     // after "Kindly sign here: " (its K too) starting at 100
             Assert.Equal(700, y);
             Assert.Equal((uint)KEYWORD_NOTEXIST, ctrl.Infosec_FindByKeyword(f.Pdf, "absent", ref page, ref x, ref y));
         }

@@ -211,6 +211,7 @@ namespace CAHelper.Tests.PdfSealServer
             Assert.Equal((int)ERR_TIMESTAMP_CONNECT, iRet);
             c.Infosec_GetPdfDataFromServer("s1", ref r);
             Assert.Equal(ERR_TIMESTAMP_CONNECT, r);
+            Assert.Equal("电子盖章服务器无法连接", c.Infosec_GetErrCode(r));
         }
     }
 }

@@ -11,7 +11,8 @@ namespace CAHelper.Tests.WinClient
     /// <summary>
     /// xwinclient.exe run in this process as its Program.Main runs it (on its own STA thread), with
     /// the browser stand-in's input line to call the page's [JSFunctin] methods and its log of the
-    /// scripts the client sent to the page. One client at a time; Start runs a new one after Exit.
+    /// scripts the client sent to the page. One message loop at a time in the test process (Mono's
+    /// WinForms deadlocks with two): each Program.Main starts only after the last one returned.
     /// </summary>
     public static class ClientHost
     {
@@ -19,12 +20,25 @@ namespace CAHelper.Tests.WinClient
         public static BlinkBrowser Browser;
         private static Thread mMain;
 
-        public static void Start(params string[] args)
+        /// <summary>
+        /// Runs Program.Main with the arguments on its own STA thread, once the last one has ended.
+        /// </summary>
+        public static void StartMain(params string[] args)
         {
-            if (mMain != null && mMain.IsAlive) return;
+            if (!Ended()) throw new InvalidOperationException("the last Program.Main still runs its message loop");
             mMain = new Thread(() => typeof(FrmMain).Assembly.EntryPoint.Invoke(null, new object[] { args })) { IsBackground = true };
             mMain.SetApartmentState(ApartmentState.STA);
             mMain.Start();
+        }
+
+        /// <summary>
+        /// Waits for the last Program.Main to return, and returns whether it did.
+        /// </summary>
+        public static bool Ended() => mMain == null || mMain.Join(10000);
+
+        public static void Start(params string[] args)
+        {
+            StartMain(args);
             if (!TestSupport.WaitFor(() => (Form = Application.OpenForms.OfType<FrmMain>().FirstOrDefault()) != null, 30))
                 throw new TimeoutException("FrmMain did not open");
             Browser = (BlinkBrowser)Form.Invoke(new Func<object>(() => Form.Controls.OfType<BlinkBrowser>().Single()));
@@ -59,7 +73,7 @@ namespace CAHelper.Tests.WinClient
             }));
             // The process would end here: its watcher of Interop.db.dll goes with it.
             ((System.IO.FileSystemWatcher)typeof(FrmMain).GetField("watcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form))?.Dispose();
-            return mMain.Join(10000);
+            return Ended();
         }
     }
 }

@@ -153,19 +153,18 @@ namespace CAHelper.Tests.WinClient
             File.WriteAllText(xml, "<root><test count=\"1\"><group name=\"自定义\"><item id=\"2\" name=\"自定义服务器\" type=\"network-server\"/></group></test></root>");
             File.Delete(target);
             mCleanup.Add(() => { File.Delete(xml); File.Delete(target); });
-            var main = new Thread(() => typeof(FrmMain).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "data" } }));
-            main.SetApartmentState(ApartmentState.STA);
-            main.Start();
+            ClientHost.StartMain("data");
             FrmData frm = null;
             Assert.True(TestSupport.WaitFor(() => (frm = Application.OpenForms.OfType<FrmData>().FirstOrDefault()) != null, 20));
-            FileDialog(frm, 0, "Open", xml);
-            FileDialog(frm, 1, "Save", target);
+            Assert.True(FileDialog(frm, 0, "Open", xml).AsyncWaitHandle.WaitOne(10000), "open");
+            var save = FileDialog(frm, 1, "Save", target);
             Form box = null;
             Assert.True(TestSupport.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "提示")) != null, 10));
             box.Invoke(new Action(box.Close));
-            Assert.True(TestSupport.WaitFor(() => !Application.OpenForms.Cast<Form>().Contains(box), 10), "box");
+            // the menu click has returned from the message box's loop: closing FrmData then ends Main
+            Assert.True(save.AsyncWaitHandle.WaitOne(10000), "box");
             frm.Invoke(new Action(frm.Close));
-            Assert.True(main.Join(10000), "join");
+            Assert.True(ClientHost.Ended(), "join");
 
             TestSupport.Api(Data(V(1, 0, "1.0.0")));
             ClientHost.Start();
@@ -180,11 +179,12 @@ namespace CAHelper.Tests.WinClient
         }
 
         /// <summary>
-        /// Clicks the FrmData menu item, and answers the file dialog it opens with the path.
+        /// Clicks the FrmData menu item, and answers the file dialog it opens with the path; the
+        /// result completes when the click has returned.
         /// </summary>
-        static void FileDialog(FrmData frm, int item, string button, string path)
+        static IAsyncResult FileDialog(FrmData frm, int item, string button, string path)
         {
-            frm.BeginInvoke(new Action(() => frm.MainMenuStrip.Items[item].PerformClick()));
+            var click = frm.BeginInvoke(new Action(() => frm.MainMenuStrip.Items[item].PerformClick()));
             Form d = null;
             Assert.True(TestSupport.WaitFor(() => (d = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Controls.OfType<Button>().Any(b => b.Text == button))) != null, 10));
             d.Invoke(new Action(() =>
@@ -192,6 +192,7 @@ namespace CAHelper.Tests.WinClient
                 d.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
                 d.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
             }));
+            return click;
         }
 
         [Fact]

@@ -46,8 +46,12 @@ namespace CAHelper.Tests.WinService
                 File.WriteAllText(devices, "usb\\vid_abcd&pid_1234\\5&1a2b\n");
                 Assert.True(TestSupport.WaitFor(() => Starts(dir) == 2, 15));
 
-                var second = TestSupport.StartMono(Path.Combine(dir, "xwinservice.exe"), "", devices);
+                var second = TestSupport.StartMono(Path.Combine(dir, "xwinservice.exe"), "", devices, true);
+                var output = second.StandardOutput.ReadToEndAsync();
+                var error = second.StandardError.ReadToEndAsync();
                 Assert.True(second.WaitForExit(20000));
+                Assert.Equal(0, second.ExitCode);
+                Assert.DoesNotContain("Exception", output.Result + error.Result);
                 Assert.False(service.HasExited);
             }
             finally

@@ -68,6 +68,9 @@ namespace PdfSealCtrl
                         new ErrorInfo(ERR_MULTISIGNED_NOTREMOVED, "会签禁止撤销"),
                         new ErrorInfo(ERR_BASE64DATA_INVALID, "BASE64数据错误"),
                         new ErrorInfo(ERR_CERTTIME_OVERRANGE, "当前时间不在证书有效期内"),
+                        new ErrorInfo(ERR_TIMESTAMP_CONNECT, "电子盖章服务器无法连接"),
+                        new ErrorInfo(ERR_SIGNCERT_NOTEXIST, "签名证书不存在"),
+                        new ErrorInfo(ERR_BOOKMARK_NOTEXIST, "印章书签不存在"),
         
         };
         /// <summary>
@@ -83,8 +86,7 @@ namespace PdfSealCtrl
                     return ErrDInfoTable[i].ErrorMsg;
             }
 
-            // Codes with no table entry, such as ERR_TIMESTAMP_CONNECT through
-            // ERR_BOOKMARK_NOTEXIST, give an empty string rather than an exception.
+            // Codes with no table entry give an empty string rather than an exception.
             return "";
         }
     }

@@ -515,8 +515,9 @@ namespace PdfSealCtrl
             string[] dest = (mark?["Page"] as string)?.Split(' ');
             if (dest == null) return Global.ERR_BOOKMARK_NOTEXIST;
             iPage = int.Parse(dest[0]);
-            fPosX = dest.Length > 3 ? float.Parse(dest[2], CultureInfo.InvariantCulture) : 0;
-            fPosY = dest.Length > 3 ? float.Parse(dest[3], CultureInfo.InvariantCulture) : 0;
+            // "null" keeps the position (/XYZ null null null): 0, as a missing value.
+            fPosX = dest.Length > 3 && float.TryParse(dest[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) ? x : 0;
+            fPosY = dest.Length > 3 && float.TryParse(dest[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float y) ? y : 0;
             return 0;
         }
 

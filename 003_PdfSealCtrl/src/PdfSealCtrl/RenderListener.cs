@@ -137,16 +137,16 @@ namespace PdfSealCtrl
         }
 
         /// <summary>
-        /// Returns the baseline offset of the keyword's first character within the fragment, in the
-        /// fragment's own units.
+        /// Returns the baseline offset of the keyword within the fragment, in the fragment's own
+        /// units.
         /// </summary>
         public int GetSpace(string keyword, TextRenderInfo textRenderInfo)
         {
             string text = textRenderInfo.GetText();
-            string strTemp = keyword.Substring(0, 1);
+            string strTemp = keyword;
             int iPos = text.IndexOf(strTemp);
 
-            // Zero when the first character is at the start or not found at all.
+            // Zero when the keyword is at the start or not found at all.
             if (iPos <= 0)
                 return 0;
 
