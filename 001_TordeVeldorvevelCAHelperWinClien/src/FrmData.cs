@@ -44,7 +44,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 BinaryFormatter bf = new BinaryFormatter();
                 // BinaryFormatter needs MdData and its fields to be serializable. Reading the file
                 // back requires a compatible MdData type.
-                using (FileStream fileStream = new FileStream(fileName, FileMode.OpenOrCreate))
+                using (FileStream fileStream = new FileStream(fileName, FileMode.Create))
                 {
                     bf.Serialize(fileStream, data);
                     fileStream.Dispose();

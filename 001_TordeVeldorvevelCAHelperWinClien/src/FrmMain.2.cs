@@ -32,7 +32,14 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 if (File.Exists(objPath))
                 {
                     var xmlDoc = new XmlDocument();
-                    xmlDoc.Load(objPath);
+                    try
+                    {
+                        xmlDoc.Load(objPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        this.Log($"版本配置读取异常：{ex.Message}");
+                    }
                     var root = xmlDoc.SelectSingleNode("root");
                     if (root != null)
                     {
@@ -42,7 +49,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                             BaseData.mCurrentApp = new MdApp()
                             {
                                 id = xAppInfo.Attributes["id"]?.Value,
-                                version = xAppInfo.Attributes["version"]?.Value,
+                                version = xAppInfo.Attributes["version"]?.Value ?? BaseData.AppVersion,
                                 time = xAppInfo.SelectSingleNode("time")?.InnerText,
                             };
                         }
@@ -79,9 +86,8 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                             if (rsv != null && rsv.data.Count > 0)
                             {
                                 var rsv_file_info = rsv.data[0];
-                                // Version's constructor throws for null, empty or non-dotted text,
-                                // such as a config app node with no version attribute. The outer
-                                // catch then logs it, and the page gets no reply.
+                                // Version's constructor throws for empty or non-dotted text. The
+                                // outer catch then logs it, and the page gets no reply.
                                 var cur_version = new Version(BaseData.mCurrentApp.version);
                                 var newest_version = new Version(rsv_file_info.version);
                                 // Only a strictly newer server version counts. For example, 1.2.10
@@ -178,7 +184,14 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 if (File.Exists(objPath))
                 {
                     var xmlDoc = new XmlDocument();
-                    xmlDoc.Load(objPath);
+                    try
+                    {
+                        xmlDoc.Load(objPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        this.Log($"版本配置读取异常：{ex.Message}");
+                    }
                     var root = xmlDoc.SelectSingleNode("root");
                     if (root != null)
                     {
@@ -188,7 +201,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                             BaseData.mCurrentApp = new MdApp()
                             {
                                 id = xAppInfo.Attributes["id"]?.Value,
-                                version = xAppInfo.Attributes["version"]?.Value,
+                                version = xAppInfo.Attributes["version"]?.Value ?? BaseData.AppVersion,
                                 time = xAppInfo.SelectSingleNode("time")?.InnerText,
                             };
                         }

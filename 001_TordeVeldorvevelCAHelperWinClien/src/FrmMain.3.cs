@@ -60,7 +60,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                     MdData data = null;
                     // The path was checked to exist just above, so OpenOrCreate opens the existing
                     // file here.
-                    using (FileStream streamRead = new FileStream(tmp_path, FileMode.OpenOrCreate))
+                    using (FileStream streamRead = new FileStream(tmp_path, FileMode.OpenOrCreate, FileAccess.Read))
                     {
                         try
                         {
@@ -75,12 +75,21 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                         }
                         streamRead.Dispose();
                     }
-                    // The content is Base64 of UTF-8 text. An empty Content leaves test_content
-                    // empty, so the resource fallback is used.
+                    // The content is Base64 of UTF-8 text. An empty Content, or one that is not
+                    // Base64 of XML, leaves test_content empty, so the resource fallback is used.
                     if (data != null && data.Content.Length > 0)
                     {
-                        byte[] bt_content = Convert.FromBase64String(data.Content);
-                        test_content = Encoding.UTF8.GetString(bt_content);
+                        try
+                        {
+                            byte[] bt_content = Convert.FromBase64String(data.Content);
+                            test_content = Encoding.UTF8.GetString(bt_content);
+                            new XmlDocument().LoadXml(test_content);
+                        }
+                        catch (Exception err)
+                        {
+                            this.Log("检测定义文件无效：" + err.Message);
+                            test_content = "";
+                        }
                     }
                 }
                 // Fallback to the embedded "db_test" definition when the file is absent,

@@ -354,7 +354,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                         BinaryFormatter formatter = new BinaryFormatter();
                         formatter.Binder = new LocalDataBinder();
                         MdData data = null;
-                        using (FileStream fs = new FileStream(dataFilePath, FileMode.OpenOrCreate))
+                        using (FileStream fs = new FileStream(dataFilePath, FileMode.OpenOrCreate, FileAccess.Read))
                         {
                             data = formatter.Deserialize(fs) as MdData;
                             fs.Dispose();
@@ -433,6 +433,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                 md5 = "",
                                 version = UsbKeySRep.GetValue("DisplayVersion")?.ToString()
                             };
+                            UsbKeySRep.Close();
 
                             b = true;
                         }

@@ -23,8 +23,6 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 				return false;
 			}
 			
-            if (mIsCurrentDownloaded) return true;
-
             if (!isForce && mIsCurrentDownloaded) return true;
 						
             if (mCurrentUsbKey == null)
@@ -99,8 +97,8 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 										name = jsVersionFile.name,
 										updateType = jsVersionFile.isallfb,
 										uninstallType = jsVersionFile.isxz.ToString(),
-										companyCode = mCurrentUsbKey.CompanyCode,
-										companyName = mCurrentUsbKey.CompanyName,
+										companyCode = mCurrentUsbKey?.CompanyCode,
+										companyName = mCurrentUsbKey?.CompanyName,
 										description = jsVersionFile.remark,
 										packTool = jsVersionFile.pname,
 										updateTime = tmpJsvData.time.ToString("yyyy-MM-dd HH:mm:ss"),

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
@@ -338,7 +339,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 // OpenOrCreate has no effect here because File.Exists was checked above. A file
                 // removed between that check and this open would be created empty, and Deserialize
                 // would then throw on the empty stream.
-                using (FileStream stream = new FileStream(vCurDbFilePath, FileMode.OpenOrCreate))
+                using (FileStream stream = new FileStream(vCurDbFilePath, FileMode.OpenOrCreate, FileAccess.Read))
                 {
                     // The "as" cast yields null when the stored graph is not MdData. The null
                     // check below then skips loading, and the software lists keep whatever they
@@ -506,28 +507,26 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                     sb.AppendLine("<CASoftware>");
                     foreach (var item in mCurrentCASoftwareList)
                     {
-                        // Attribute values and most element texts are joined in as they are,
-                        // without XML escaping. A value holding a quote, "<" or "&" makes a
-                        // document that initXmlDB cannot parse.
-                        sb.AppendLine("<item id=\"" + item.id + "\" name=\"" + item.name + "\" version=\"" + item.version + "\" fileName=\"" + item.fileName + "\">");
-                        // Only some CA fields are wrapped in CDATA. Sign and Ocx fields are
-                        // written without it, so the same text can round-trip for one list and
-                        // fail for another.
+                        // Attribute values and element texts outside CDATA are XML-escaped, so a
+                        // value holding a quote, "<" or "&" still makes a document that initXmlDB
+                        // can parse.
+                        sb.AppendLine("<item id=\"" + SecurityElement.Escape(item.id) + "\" name=\"" + SecurityElement.Escape(item.name) + "\" version=\"" + SecurityElement.Escape(item.version) + "\" fileName=\"" + SecurityElement.Escape(item.fileName) + "\">");
+                        // Only some CA fields are wrapped in CDATA, which is read back as it is.
                         sb.AppendLine("<productCode><![CDATA[" + item.productCode + "]]></productCode>");
                         sb.AppendLine("<companyCode><![CDATA[" + item.companyCode + "]]></companyCode>");
-                        sb.AppendLine("<companyId>" + item.companyId + "</companyId>");
-                        sb.AppendLine("<companyName>" + item.companyName + "</companyName>");
+                        sb.AppendLine("<companyId>" + SecurityElement.Escape(item.companyId) + "</companyId>");
+                        sb.AppendLine("<companyName>" + SecurityElement.Escape(item.companyName) + "</companyName>");
                         sb.AppendLine("<description><![CDATA[" + item.description + "]]></description>");
-                        sb.AppendLine("<instPath>" + item.instPath + "</instPath>");
-                        sb.AppendLine("<instSoftware>" + item.packTool + "</instSoftware>");
-                        sb.AppendLine("<md5>" + item.md5 + "</md5>");
-                        sb.AppendLine("<shortcutName>" + item.shortcutName + "</shortcutName>");
-                        sb.AppendLine("<sourcePath>" + item.sourcePath + "</sourcePath>");
-                        sb.AppendLine("<uninPath>" + item.uninPath + "</uninPath>");
-                        sb.AppendLine("<uninstallName>" + item.uninstallName + "</uninstallName>");
-                        sb.AppendLine("<uninstallType>" + item.uninstallType + "</uninstallType>");
-                        sb.AppendLine("<updateTime>" + item.updateTime + "</updateTime>");
-                        sb.AppendLine("<updateType>" + item.updateType + "</updateType>");
+                        sb.AppendLine("<instPath>" + SecurityElement.Escape(item.instPath) + "</instPath>");
+                        sb.AppendLine("<instSoftware>" + SecurityElement.Escape(item.packTool) + "</instSoftware>");
+                        sb.AppendLine("<md5>" + SecurityElement.Escape(item.md5) + "</md5>");
+                        sb.AppendLine("<shortcutName>" + SecurityElement.Escape(item.shortcutName) + "</shortcutName>");
+                        sb.AppendLine("<sourcePath>" + SecurityElement.Escape(item.sourcePath) + "</sourcePath>");
+                        sb.AppendLine("<uninPath>" + SecurityElement.Escape(item.uninPath) + "</uninPath>");
+                        sb.AppendLine("<uninstallName>" + SecurityElement.Escape(item.uninstallName) + "</uninstallName>");
+                        sb.AppendLine("<uninstallType>" + SecurityElement.Escape(item.uninstallType) + "</uninstallType>");
+                        sb.AppendLine("<updateTime>" + SecurityElement.Escape(item.updateTime) + "</updateTime>");
+                        sb.AppendLine("<updateType>" + SecurityElement.Escape(item.updateType) + "</updateType>");
                         sb.AppendLine("</item>");
                     }
                     sb.AppendLine("</CASoftware>");
@@ -538,22 +537,22 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                     sb.AppendLine("<SignSoftware>");
                     foreach (var item in mCurrentSignSoftwareList)
                     {
-                        sb.AppendLine("<item id=\"" + item.id + "\" name=\"" + item.name + "\" version=\"" + item.version + "\" fileName=\"" + item.fileName + "\">");
-                        sb.AppendLine("<productCode>" + item.productCode + "</productCode>");
-                        sb.AppendLine("<companyCode>" + item.companyCode + "</companyCode>");
-                        sb.AppendLine("<companyId>" + item.companyId + "</companyId>");
-                        sb.AppendLine("<companyName>" + item.companyName + "</companyName>");
-                        sb.AppendLine("<description>" + item.description + "</description>");
-                        sb.AppendLine("<instPath>" + item.instPath + "</instPath>");
-                        sb.AppendLine("<instSoftware>" + item.instSoftware + "</instSoftware>");
-                        sb.AppendLine("<md5>" + item.md5 + "</md5>");
-                        sb.AppendLine("<shortcutName>" + item.shortcutName + "</shortcutName>");
-                        sb.AppendLine("<sourcePath>" + item.sourcePath + "</sourcePath>");
-                        sb.AppendLine("<uninPath>" + item.uninPath + "</uninPath>");
-                        sb.AppendLine("<uninstallName>" + item.uninstallName + "</uninstallName>");
-                        sb.AppendLine("<uninstallType>" + item.uninstallType + "</uninstallType>");
-                        sb.AppendLine("<updateTime>" + item.updateTime + "</updateTime>");
-                        sb.AppendLine("<updateType>" + item.updateType + "</updateType>");
+                        sb.AppendLine("<item id=\"" + SecurityElement.Escape(item.id) + "\" name=\"" + SecurityElement.Escape(item.name) + "\" version=\"" + SecurityElement.Escape(item.version) + "\" fileName=\"" + SecurityElement.Escape(item.fileName) + "\">");
+                        sb.AppendLine("<productCode>" + SecurityElement.Escape(item.productCode) + "</productCode>");
+                        sb.AppendLine("<companyCode>" + SecurityElement.Escape(item.companyCode) + "</companyCode>");
+                        sb.AppendLine("<companyId>" + SecurityElement.Escape(item.companyId) + "</companyId>");
+                        sb.AppendLine("<companyName>" + SecurityElement.Escape(item.companyName) + "</companyName>");
+                        sb.AppendLine("<description>" + SecurityElement.Escape(item.description) + "</description>");
+                        sb.AppendLine("<instPath>" + SecurityElement.Escape(item.instPath) + "</instPath>");
+                        sb.AppendLine("<instSoftware>" + SecurityElement.Escape(item.instSoftware) + "</instSoftware>");
+                        sb.AppendLine("<md5>" + SecurityElement.Escape(item.md5) + "</md5>");
+                        sb.AppendLine("<shortcutName>" + SecurityElement.Escape(item.shortcutName) + "</shortcutName>");
+                        sb.AppendLine("<sourcePath>" + SecurityElement.Escape(item.sourcePath) + "</sourcePath>");
+                        sb.AppendLine("<uninPath>" + SecurityElement.Escape(item.uninPath) + "</uninPath>");
+                        sb.AppendLine("<uninstallName>" + SecurityElement.Escape(item.uninstallName) + "</uninstallName>");
+                        sb.AppendLine("<uninstallType>" + SecurityElement.Escape(item.uninstallType) + "</uninstallType>");
+                        sb.AppendLine("<updateTime>" + SecurityElement.Escape(item.updateTime) + "</updateTime>");
+                        sb.AppendLine("<updateType>" + SecurityElement.Escape(item.updateType) + "</updateType>");
                         sb.AppendLine("</item>");
                     }
                     sb.AppendLine("</SignSoftware>");
@@ -564,17 +563,17 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                     sb.AppendLine("<OcxSoftware>");
                     foreach (var item in mCurrentOcxSoftwareList)
                     {
-                        sb.AppendLine("<item id=\"" + item.id + "\" name=\"" + item.name + "\" version=\"" + item.version + "\" fileName=\"" + item.fileName + "\">");
-                        sb.AppendLine("<productCode>" + item.productCode + "</productCode>");
-                        sb.AppendLine("<companyCode>" + item.companyCode + "</companyCode>");
-                        sb.AppendLine("<companyId>" + item.companyId + "</companyId>");
-                        sb.AppendLine("<companyName>" + item.companyName + "</companyName>");
-                        sb.AppendLine("<description>" + item.description + "</description>");
-                        sb.AppendLine("<instPath>" + item.instPath + "</instPath>");
-                        sb.AppendLine("<md5>" + item.md5 + "</md5>");
-                        sb.AppendLine("<sourcePath>" + item.sourcePath + "</sourcePath>");
-                        sb.AppendLine("<uninPath>" + item.uninPath + "</uninPath>");
-                        sb.AppendLine("<updateTime>" + item.updateTime + "</updateTime>");
+                        sb.AppendLine("<item id=\"" + SecurityElement.Escape(item.id) + "\" name=\"" + SecurityElement.Escape(item.name) + "\" version=\"" + SecurityElement.Escape(item.version) + "\" fileName=\"" + SecurityElement.Escape(item.fileName) + "\">");
+                        sb.AppendLine("<productCode>" + SecurityElement.Escape(item.productCode) + "</productCode>");
+                        sb.AppendLine("<companyCode>" + SecurityElement.Escape(item.companyCode) + "</companyCode>");
+                        sb.AppendLine("<companyId>" + SecurityElement.Escape(item.companyId) + "</companyId>");
+                        sb.AppendLine("<companyName>" + SecurityElement.Escape(item.companyName) + "</companyName>");
+                        sb.AppendLine("<description>" + SecurityElement.Escape(item.description) + "</description>");
+                        sb.AppendLine("<instPath>" + SecurityElement.Escape(item.instPath) + "</instPath>");
+                        sb.AppendLine("<md5>" + SecurityElement.Escape(item.md5) + "</md5>");
+                        sb.AppendLine("<sourcePath>" + SecurityElement.Escape(item.sourcePath) + "</sourcePath>");
+                        sb.AppendLine("<uninPath>" + SecurityElement.Escape(item.uninPath) + "</uninPath>");
+                        sb.AppendLine("<updateTime>" + SecurityElement.Escape(item.updateTime) + "</updateTime>");
                         sb.AppendLine("</item>");
                     }
                     sb.AppendLine("</OcxSoftware>");
@@ -596,9 +595,8 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 var vCurDbFilePath = System.Windows.Forms.Application.StartupPath + "\\Interop.db.dll";
 
                 BinaryFormatter formatter = new BinaryFormatter();
-                // OpenOrCreate does not truncate the file. A new payload shorter than the old file
-                // leaves old trailing bytes behind the serialized graph.
-                using (FileStream stream = new FileStream(vCurDbFilePath, FileMode.OpenOrCreate))
+                // Create truncates the file, so a shorter payload leaves no old bytes behind.
+                using (FileStream stream = new FileStream(vCurDbFilePath, FileMode.Create))
                 {
                     formatter.Serialize(stream, curData);
                     stream.Dispose();

@@ -31,7 +31,7 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
         private DateTime mStartTime;
         /// <summary>
         /// Set only on the duplicate-instance path; while false, FormClosing cancels every close
-        /// request.
+        /// request but logoff or shutdown.
         /// </summary>
         private bool isEixt = false;
 
@@ -43,7 +43,7 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
             this.Location = new Point(0, 0);
             this.ResumeLayout();
             // Start of the refresh window checked in the polling loop; reset each time the server
-            // list loads.
+            // is asked for the list.
             mStartTime = DateTime.Now;
         }
 
@@ -74,18 +74,19 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
                 {
                     while (true)
                     {
-                        // This tests the Hours component, not TotalHours. For example, 1h30m gives
-                        // 1 and passes, but 24h30m gives 0 and does not.
-                        if (usbkeyList == null || usbkeyList.Count == 0 || (DateTime.Now - mStartTime).Hours >= 1)
+                        // The list is refreshed once a full hour has passed since the server was
+                        // last asked.
+                        if (usbkeyList == null || usbkeyList.Count == 0 || (DateTime.Now - mStartTime).TotalHours >= 1)
                         {
                             try
                             {
-                                // The server is asked only while no list exists. A list that
-                                // loaded, even an empty one, is not fetched again here.
-                                if (usbkeyList == null)
+                                // The server is asked while no list exists, and again each hour;
+                                // a failed refresh keeps the list held, the fallback included.
+                                if (usbkeyList == null || (DateTime.Now - mStartTime).TotalHours >= 1)
                                 {
                                     string url = ConfigurationManager.AppSettings["ApiUrl"] + "/getCacomp";
                                     var resStr = "";
+                                    mStartTime = DateTime.Now;
                                     // Blocks until the request finishes. It returns false on a
                                     // non-success status or an exception, and then resStr holds
                                     // the body or the error text.
@@ -97,7 +98,6 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
                                             // A JSON body of "null" leaves the list null, so the
                                             // fallback below still applies.
                                             usbkeyList = JsonConvert.DeserializeObject<List<JsCacomp>>(resStr);
-                                            mStartTime = DateTime.Now;
                                         }
                                     }
                                 }
@@ -241,10 +241,10 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
         /// <param name="e"></param>
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (!isEixt)
+            if (!isEixt && e.CloseReason != CloseReason.WindowsShutDown)
             {
-                // Keeps the hidden helper alive when something other than the duplicate check
-                // tries to close the form.
+                // Keeps the hidden helper alive when something other than the duplicate check,
+                // logoff or shutdown tries to close the form.
                 e.Cancel = true;
             }
         }

@@ -204,7 +204,21 @@ namespace CAHelper.Tests.PdfSealCtrl
             Assert.Equal(2, page);
             Assert.InRange(x, 150, 260);     // after "Kindly sign here: " (its K too) starting at 100
             Assert.Equal(700, y);
+            // the longer keyword's partial match on page 2 is not carried into the next search
+            Assert.Equal((uint)KEYWORD_NOTEXIST, ctrl.Infosec_FindByKeyword(f.Pdf, "Kindly sign here: KEYWORDS", ref page, ref x, ref y));
             Assert.Equal((uint)KEYWORD_NOTEXIST, ctrl.Infosec_FindByKeyword(f.Pdf, "absent", ref page, ref x, ref y));
+        }
+
+        [Fact]
+        public void ObjectSafety_ScriptingHostFindsItAndIsAnswered()
+        {
+            // the host asks for IID_IObjectSafety, then for IDispatch's options
+            Assert.Equal(new Guid("CB5BDC81-93C1-11CF-8F20-00805F2CD064"), typeof(IObjectSafety).GUID);
+            IObjectSafety safety = ctrl;
+            Guid dispatch = new Guid("00020400-0000-0000-C000-000000000046");
+            int supported = 0, enabled = 0;
+            Assert.Equal(0, safety.GetInterfaceSafetyOptions(ref dispatch, ref supported, ref enabled));
+            Assert.Equal(new[] { 3, 1 }, new[] { supported, enabled });
         }
 
         [Fact]

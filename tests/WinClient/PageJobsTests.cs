@@ -151,7 +151,7 @@ namespace CAHelper.Tests.WinClient
             var xml = Path.GetTempFileName() + ".xml";
             var target = Path.Combine(Application.StartupPath, "Interop.test.dll");
             File.WriteAllText(xml, "<root><test count=\"1\"><group name=\"自定义\"><item id=\"2\" name=\"自定义服务器\" type=\"network-server\"/></group></test></root>");
-            File.Delete(target);
+            File.WriteAllBytes(target, new byte[65536]);    // an older, larger file, overwritten whole
             mCleanup.Add(() => { File.Delete(xml); File.Delete(target); });
             ClientHost.StartMain("data");
             FrmData frm = null;
@@ -159,17 +159,24 @@ namespace CAHelper.Tests.WinClient
             Assert.True(FileDialog(frm, 0, "Open", xml).AsyncWaitHandle.WaitOne(10000), "open");
             var save = FileDialog(frm, 1, "Save", target);
             Form box = null;
+            // Mono's dialog asks before overwriting
+            Assert.True(TestSupport.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Save" && !f.Controls.OfType<ComboBox>().Any())) != null, 10));
+            box.Invoke(new Action(() => box.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick()));
             Assert.True(TestSupport.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "提示")) != null, 10));
             box.Invoke(new Action(box.Close));
             // the menu click has returned from the message box's loop: closing FrmData then ends Main
             Assert.True(save.AsyncWaitHandle.WaitOne(10000), "box");
             frm.Invoke(new Action(frm.Close));
             Assert.True(ClientHost.Ended(), "join");
+            Assert.True(new FileInfo(target).Length < 65536);
 
             TestSupport.Api(Data(V(1, 0, "1.0.0")));
             ClientHost.Start();
-            ClientHost.Run("WinTest()");
-            Assert.True(ClientHost.LogShows("showTestResult(2,'00:00:0"), ClientHost.Text("log"));
+            using (new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))    // held open by another reader
+            {
+                ClientHost.Run("WinTest()");
+                Assert.True(ClientHost.LogShows("showTestResult(2,'00:00:0"), ClientHost.Text("log"));
+            }
             Assert.Contains(">自定义服务器</td>", Log());
             Assert.DoesNotContain(">网络连接</td>", Log());
 
@@ -187,7 +194,7 @@ namespace CAHelper.Tests.WinClient
             var click = frm.BeginInvoke(new Action(() => frm.MainMenuStrip.Items[item].PerformClick()));
             Form d = null;
             Assert.True(TestSupport.WaitFor(() => (d = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Controls.OfType<Button>().Any(b => b.Text == button))) != null, 10));
-            d.Invoke(new Action(() =>
+            d.BeginInvoke(new Action(() =>
             {
                 d.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
                 d.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();

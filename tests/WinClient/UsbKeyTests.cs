@@ -49,7 +49,7 @@ namespace CAHelper.Tests.WinClient
         static string Code(int id) => "{D5000000-0000-0000-0000-0000000000" + id + "}";
         static string Esc(string s) => Uri.EscapeDataString(s);
         static string Key(int id, string productCode) => $"{{\"id\":{id},\"cavid\":\"d5{id}\",\"capid\":\"00{id}\",\"cacode\":\"vid_d5{id}\",\"compname\":\"{id}认证\",\"shortname\":\"{id}CA\",\"productCode\":\"{productCode}\"}}";
-        static string Version(int id, string qdcomp, params string[] files) => $"{{\"filetype\":4,\"cacomp\":{id},\"name\":\"{id}CA驱动\",\"version\":\"1.0.{id}\",\"qdcomp\":\"{qdcomp}\",\"productcode\":\"{Code(id)}\",\"isallfb\":\"1\",\"isxz\":0,\"remark\":\"驱动\",\"pname\":\"Inno Setup\",\"files\":["
+        static string Version(int id, string qdcomp, params string[] files) => $"{{\"filetype\":4,\"cacomp\":{id},\"name\":\"{id}CA驱动 <&>\",\"version\":\"1.0.{id}\",\"qdcomp\":\"{qdcomp}\",\"productcode\":\"{Code(id)}\",\"isallfb\":\"1\",\"isxz\":0,\"remark\":\"驱动\",\"pname\":\"Inno Setup\",\"files\":["
             + string.Join(",", files.Select(f => $"{{\"url\":\"{TestSupport.ApiUrl}/files/{f}\"}}")) + "]}";
         static void Api(string cacomp, string versions = "") => TestSupport.Api("{\"time\":\"2026-12-01 10:00:00\",\"filesDir\":" + JsonConvert.ToString(TestSupport.StubDir) + ",\"cacomp\":[" + cacomp + "],\"versions\":[" + versions + "]}");
         void Plug(int id) => File.WriteAllText(mDevices, id == 0 ? "" : $"USB\\VID_D5{id}&PID_00{id}\\5&D5\n");
@@ -80,6 +80,10 @@ namespace CAHelper.Tests.WinClient
                 Assert.True(ClientHost.LogShows(CaBar(51, "51CA驱动"), 10), ClientHost.Text("log"));
                 Plug(0);
                 Assert.True(TestSupport.WaitFor(() => KeyId() == null, 8));
+                // a refresh with no key plugged while the server lists a driver still reaches the CA bar
+                Api(Key(51, Code(51)), "{\"filetype\":4,\"cacomp\":\"\",\"name\":\"驱动\",\"isxz\":0}");
+                Call("updateClientRes");
+                Assert.True(ClientHost.LogShows("showCA(2);showCAInfo('','" + Esc("[未安装]") + "')", 10), ClientHost.Text("log"));
             }
             finally
             {
@@ -120,7 +124,7 @@ namespace CAHelper.Tests.WinClient
         }
 
         [Fact]
-        public void MissingDriverIsDownloadedIntoTmpsInstalledWithItsPackerOnce()
+        public void MissingDriverIsDownloadedIntoTmpsInstalledWithItsPackerAndAgainOnRecheck()
         {
             try
             {
@@ -129,13 +133,13 @@ namespace CAHelper.Tests.WinClient
                 Assert.Contains("驱动文件名无效：" + TestSupport.ApiUrl + "/files/%2E%2E", ClientLog());
                 Assert.True(File.Exists(Path.Combine(Tmps, "53", "installer.exe")));
                 Assert.Equal(new[] { "installer.exe /VERYSILENT /SUPPRESSMSGBOXES /NORESTART" }, File.ReadAllLines(mInstallerLog));
-                // mIsCurrentDownloaded: checking the same key again starts no second download.
+                // checking the same key again forces a new download and install
                 var task = Get("mDownloadTask");
                 var state = Activator.CreateInstance(typeof(FrmMain).GetNestedType("UsbKeyCheckState", BindingFlags.NonPublic));
                 state.GetType().GetField("owner").SetValue(state, ClientHost.Form);
                 state.GetType().GetMethod("CheckUsbKeyClient", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(state, null);
-                Thread.Sleep(1500);
-                Assert.Same(task, Get("mDownloadTask"));
+                Assert.True(TestSupport.WaitFor(() => !ReferenceEquals(task, Get("mDownloadTask")), 10));
+                Assert.True(TestSupport.WaitFor(() => TestSupport.ReadShared(mInstallerLog).Split('\n').Count(l => l.Length > 0) == 2, 20));
             }
             finally
             {

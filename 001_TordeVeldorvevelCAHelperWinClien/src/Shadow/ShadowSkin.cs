@@ -41,7 +41,8 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Shadow
             Graphics g = Graphics.FromImage(bg);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-            ImageDrawRect.DrawRect(g, Resources.main_light_bkg_top123, this.ClientRectangle, Rectangle.FromLTRB(bgRect.X, bgRect.Y, bgRect.Width, bgRect.Height), 1, 1);
+            using (Bitmap bkg = Resources.main_light_bkg_top123)
+                ImageDrawRect.DrawRect(g, bkg, this.ClientRectangle, Rectangle.FromLTRB(bgRect.X, bgRect.Y, bgRect.Width, bgRect.Height), 1, 1);
             // UpdateLayeredWindow with ULW_ALPHA needs 32-bit per-pixel alpha.
             if (!Image.IsCanonicalPixelFormat(bg.PixelFormat) ||
                 !Image.IsAlphaPixelFormat(bg.PixelFormat))
@@ -82,15 +83,16 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Shadow
                 }
                 Win32.ReleaseDC(IntPtr.Zero, screenDC);
                 Win32.DeleteDC(memDc);
+                g.Dispose();
+                bg.Dispose();
             }
         }
 
         private void CanPenetrate()
         {
             var iFlags = Win32.GetWindowLong(this.Handle, Win32.GWL_EXSTYLE);
-            // The value is written as is, replacing every existing extended style bit rather than
-            // adding to them.
-            var iRet = Win32.SetWindowLong(Handle, Win32.GWL_EXSTYLE, 524320);
+            // Adds the layered and transparent bits to the existing extended style.
+            var iRet = Win32.SetWindowLong(Handle, Win32.GWL_EXSTYLE, iFlags | 524320);
         }
 
         //修改大小

@@ -291,7 +291,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Utils
             string pdfToBase64Result = "";
             // Despite the name, any file type works. The whole file is held in memory, and a
             // missing file throws.
-            using (System.IO.FileStream stream = new System.IO.FileStream(file, System.IO.FileMode.Open))
+            using (System.IO.FileStream stream = new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
                 byte[] pdfBuffer = new byte[stream.Length];
                 stream.Read(pdfBuffer, 0, pdfBuffer.Length);

@@ -75,6 +75,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Utils
                     }
                 }
             }
+            x509Store.Close();
             return certList.ToArray();
         }
 
@@ -106,6 +107,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Utils
                     });
                 }
             }
+            x509Store.Close();
             return certList.ToArray();
         }
     }

@@ -8,6 +8,7 @@ namespace PdfSealCtrl
 	/// IUnknown-only. Keep the declaration order exactly as it is, or existing callers will invoke
 	/// the wrong slot.
 	/// </summary>
+	[Guid("CB5BDC81-93C1-11CF-8F20-00805F2CD064")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	public interface IObjectSafety
 	{
@@ -16,7 +17,7 @@ namespace PdfSealCtrl
 		/// signature is exported exactly as declared.
 		/// </summary>
 		[PreserveSig]
-		void GetInterfacceSafyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions);
+		int GetInterfaceSafetyOptions(ref Guid riid, ref int pdwSupportedOptions, ref int pdwEnabledOptions);
 
 		[PreserveSig]
 		int SetInterfaceSafetyOptions(ref Guid riid, int dwOptionsSetMask, int dwEnabledOptions);

@@ -13,7 +13,7 @@ namespace PdfSealCtrl
         //实现ObjectSafe对象安全接口
         //*********************************************
         private const string _IID_IDispatch = "{00020400-0000-0000-C000-000000000046}";
-        private const string _IID_IDispatchEx = "{a6ef9860-c720-11d0-9337-00a0c90dcaa9}";
+        private const string _IID_IDispatchEx = "{A6EF9860-C720-11D0-9337-00A0C90DCAA9}";
         private const string _IID_IPersistStorage = "{0000010A-0000-0000-C000-000000000046}";
         private const string _IID_IPersistStream = "{00000109-0000-0000-C000-000000000046}";
         private const string _IID_IPersistPropertyBag = "{37D84F60-42CB-11CE-8135-00AA004BB851}";
@@ -43,7 +43,7 @@ namespace PdfSealCtrl
         {
             int retval = E_FAIL;
 
-            string iid = riid.ToString("B");
+            string iid = riid.ToString("B").ToUpper();
             pdwSupportedOptions = INTERFACESAFE_FOR_UNTRUSTED_CALLER |
                 INTERFACESAFE_FOR_UNTRUSTED_DATA;
 
@@ -79,7 +79,7 @@ namespace PdfSealCtrl
         {
             int retval = E_FAIL;
 
-            string iid = riid.ToString("B");
+            string iid = riid.ToString("B").ToUpper();
 
             switch( iid )
             {

@@ -219,8 +219,10 @@ namespace PdfSealCtrl
                 }
                 else
                 {
-                    // A mismatch drops all progress with no retry at the current byte.
-                    patrPos = 0;
+                    // A mismatch restarts the match here, the current byte retried as the keyword's
+                    // first.
+                    patrPos = bytestr[i] == bytepat[0] ? 1 : 0;
+                    bStart = true;
                 }
             }
 
