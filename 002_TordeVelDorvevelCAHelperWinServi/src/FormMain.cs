@@ -33,7 +33,7 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
         /// Set only on the duplicate-instance path; while false, FormClosing cancels every close
         /// request but logoff or shutdown.
         /// </summary>
-        private bool isEixt = false;
+        private bool isExit = false;
 
         public FormMain()
         {
@@ -52,18 +52,18 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Form1_Load(object sender, EventArgs e)
+        private void FormMain_Load(object sender, EventArgs e)
         {
             Hide();
             this.WindowState = FormWindowState.Minimized;
             //防止重复启动
             Process[] p = ProcessHelper.GetProcessesByName(Path.GetFileName(Application.ExecutablePath));
-            // Another process with this name means an instance is already running. Setting isEixt
+            // Another process with this name means an instance is already running. Setting isExit
             // first lets the Close below pass FormClosing. Close runs once the form is up: a form
             // closed inside Load cannot be shown by Application.Run under Mono.
             if (p == null || p.Length > 1)
             {
-                this.isEixt = true;
+                this.isExit = true;
                 this.BeginInvoke(new Action(this.Close));
             }
             else
@@ -171,13 +171,13 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
                                             // Matching is a case-insensitive substring search on
                                             // the WMI object's text, which includes the device ID
                                             // with its vid_/pid_ parts.
-                                            var itemStr2 = device.ToString().ToLower();
+                                            var deviceText = device.ToString().ToLower();
                                             foreach (var item in usbkeyList)
                                             {
                                                 // Built as "vid_" + cavid + "&pid_" + capid,
                                                 // lowercased to match the lowercased device text.
                                                 var code = ("vid_" + item.cavid + "&pid_" + item.capid).ToLower();
-                                                if (itemStr2.IndexOf(code) > -1)
+                                                if (deviceText.IndexOf(code) > -1)
                                                 {
                                                     ++hasCount;
                                                     // A key whose id differs from the last one counts as
@@ -239,9 +239,9 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void FormMain_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (!isEixt && e.CloseReason != CloseReason.WindowsShutDown)
+            if (!isExit && e.CloseReason != CloseReason.WindowsShutDown)
             {
                 // Keeps the hidden helper alive when something other than the duplicate check,
                 // logoff or shutdown tries to close the form.
@@ -289,9 +289,7 @@ namespace TordeVel.Dorvevel.CAHelper.WinService2
             {
                 using (var httpClient = new HttpClient(httpClientHandler))
                 {
-                    string param = postParaJsonStr;
-
-                    using (HttpContent httpContent = new StringContent(param))
+                    using (HttpContent httpContent = new StringContent(postParaJsonStr))
                     {
                         // StringContent starts with a text/plain content type, which is replaced
                         // here.
