@@ -110,20 +110,20 @@ namespace PdfSealCtrl
             {
                 // Byte count in the system ANSI code page stands in for character count; a
                 // double-byte Chinese character counts as 2, hence the later *2.
-                byte[] ss = Encoding.Default.GetBytes(text);
+                byte[] textBytes = Encoding.Default.GetBytes(text);
 
                 float dpiX = graphics.DpiX;
                 float dpiY = graphics.DpiY;
                 // Width per double-byte character in pixels; e.g. 24 pt wide, 96 dpi, 4 bytes
                 // gives 24*96/72/4*2 = 16.
-                int iWidth = (int)rect.Width * (int)dpiX / 72 / ss.Length * 2;
+                int iWidth = (int)rect.Width * (int)dpiX / 72 / textBytes.Length * 2;
                 int iLeft = (int)rect.X * (int)dpiX / 72;
                 int iBottom = (int)rect.Y * (int)dpiY / 72;
                 // Right edge is pulled in by one character width, so touching the last glyph alone
                 // does not count.
                 int iRight = iLeft + (int)rect.Width * (int)dpiX / 72 - iWidth;
                 // Height is taken as three quarters of one character width above the baseline.
-                int iTop = iBottom + (int)iWidth * 3 / 4;
+                int iTop = iBottom + iWidth * 3 / 4;
 
                 // Standard rectangle-overlap test: any one flag true means the boxes are disjoint.
                 bool flagLeftRect = (iLeft > this.iRectRight);
@@ -143,8 +143,7 @@ namespace PdfSealCtrl
         public int GetSpace(string keyword, TextRenderInfo textRenderInfo)
         {
             string text = textRenderInfo.GetText();
-            string strTemp = keyword;
-            int iPos = text.IndexOf(strTemp);
+            int iPos = text.IndexOf(keyword);
 
             // Zero when the keyword is at the start or not found at all.
             if (iPos <= 0)
@@ -153,11 +152,11 @@ namespace PdfSealCtrl
             string strPre = text.Substring(0, iPos);
             System.util.RectangleJ rect = textRenderInfo.GetBaseline().GetBoundingRectange();
 
-            byte[] ss = Encoding.Default.GetBytes(text);
-            byte[] ss2 = Encoding.Default.GetBytes(strPre);
+            byte[] textBytes = Encoding.Default.GetBytes(text);
+            byte[] prefixBytes = Encoding.Default.GetBytes(strPre);
             // Offset scales the width by the byte share of the prefix; e.g. width 40, 2 of 8 bytes
             // gives 10.
-            int iDelta = (int)rect.Width * ss2.Length / ss.Length;
+            int iDelta = (int)rect.Width * prefixBytes.Length / textBytes.Length;
 
             return iDelta;
         }
@@ -175,8 +174,7 @@ namespace PdfSealCtrl
             }
             else
             {
-                int iResult = KeyIsPart(keyword, text);
-                return iResult;
+                return KeyIsPart(keyword, text);
             }
         }
 
