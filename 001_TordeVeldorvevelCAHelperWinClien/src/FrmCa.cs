@@ -183,7 +183,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
             {
                 // Location is re-sent as well, since a resize can move the top-left corner.
                 this.mShadowSkin.ChangeSize(this.Width, this.Height);
-                this.mShadowSkin.ChangeLoaction(this.Location.X, this.Location.Y);
+                this.mShadowSkin.ChangeLocation(this.Location.X, this.Location.Y);
             }
         }
 
@@ -192,7 +192,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
             if (this.mShadowSkin != null)
             {
                 // Keeps the shadow aligned while the borderless window is dragged.
-                this.mShadowSkin.ChangeLoaction(this.Location.X, this.Location.Y);
+                this.mShadowSkin.ChangeLocation(this.Location.X, this.Location.Y);
             }
         }
         #endregion

@@ -38,11 +38,11 @@ namespace TordeVel.dorvevel.CAHelper.WinClient {
             this.Text = "确认";
             this.TopMost = true;
             this.TransparencyKey = System.Drawing.Color.Empty;
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FrmAbout_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FrmConfirm_FormClosing);
             this.Load += new System.EventHandler(this.FrmConfirm_Load);
-            this.SizeChanged += new System.EventHandler(this.FrmAbout_SizeChanged);
-            this.VisibleChanged += new System.EventHandler(this.FrmAbout_VisibleChanged);
-            this.Move += new System.EventHandler(this.FrmAbout_Move);
+            this.SizeChanged += new System.EventHandler(this.FrmConfirm_SizeChanged);
+            this.VisibleChanged += new System.EventHandler(this.FrmConfirm_VisibleChanged);
+            this.Move += new System.EventHandler(this.FrmConfirm_Move);
             this.ResumeLayout(false);
 
         }

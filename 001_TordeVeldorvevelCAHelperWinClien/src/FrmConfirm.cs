@@ -146,7 +146,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
             this.closeSelf();
         }
         #region 阴影处理
-        private void FrmAbout_FormClosing(object sender, FormClosingEventArgs e)
+        private void FrmConfirm_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (this.mShadowSkin != null)
             {
@@ -154,7 +154,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 this.mShadowSkin.Dispose();
             }
         }
-        private void FrmAbout_VisibleChanged(object sender, EventArgs e)
+        private void FrmConfirm_VisibleChanged(object sender, EventArgs e)
         {
             if (this.Visible)
             {
@@ -173,21 +173,21 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
             }
         }
 
-        private void FrmAbout_SizeChanged(object sender, EventArgs e)
+        private void FrmConfirm_SizeChanged(object sender, EventArgs e)
         {
             if (this.mShadowSkin != null)
             {
                 // Position is also re-sent, since a resize may shift the corner.
                 this.mShadowSkin.ChangeSize(this.Width, this.Height);
-                this.mShadowSkin.ChangeLoaction(this.Location.X, this.Location.Y);
+                this.mShadowSkin.ChangeLocation(this.Location.X, this.Location.Y);
             }
         }
 
-        private void FrmAbout_Move(object sender, EventArgs e)
+        private void FrmConfirm_Move(object sender, EventArgs e)
         {
             if (this.mShadowSkin != null)
             {
-                this.mShadowSkin.ChangeLoaction(this.Location.X, this.Location.Y);
+                this.mShadowSkin.ChangeLocation(this.Location.X, this.Location.Y);
             }
         }
         #endregion

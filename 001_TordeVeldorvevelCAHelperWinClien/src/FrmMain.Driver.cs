@@ -27,7 +27,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 						
             if (mCurrentUsbKey == null)
             {
-                mCurrnetCASoftware = new MdCASoftware()
+                mCurrentCASoftware = new MdCASoftware()
                 {
                     id = "",
                     companyId = "",
@@ -90,7 +90,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 								
 								foreach (var jsVersionFile in tmpJsvData.data)
 								{
-									mCurrnetCASoftware = new MdCASoftware() {
+									mCurrentCASoftware = new MdCASoftware() {
 										id = "",
 										companyId = jsVersionFile.qdcomp,
 										productCode = jsVersionFile.productcode,
@@ -116,10 +116,10 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                     {
                                         if (jsVersionFile.files != null && jsVersionFile.files.Count > 0)
                                         {
-                                            string tmpSavePath = Application.StartupPath + "\\tmps\\" + mCurrnetCASoftware.companyId;
+                                            string tmpSavePath = Application.StartupPath + "\\tmps\\" + mCurrentCASoftware.companyId;
                                             if (!IsPathUnder(Application.StartupPath + "\\tmps", tmpSavePath))
                                             {
-                                                Log("驱动包保存路径无效：" + mCurrnetCASoftware.companyId);
+                                                Log("驱动包保存路径无效：" + mCurrentCASoftware.companyId);
                                                 continue;
                                             }
                                             if (!Directory.Exists(tmpSavePath))
@@ -140,17 +140,17 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                 Task<byte[]> tmpDownloadTask = NetworkHelper.DownloadDataAsync(jsvFileUrl.url);
                                                 if (tmpDownloadTask != null && tmpDownloadTask.Result.Length > 0)
                                                 {
-                                                    string tmpTmpFilePath = tmpSavePath + "\\" + tmpFileName;
-                                                    using (var fileStream = new FileStream(tmpTmpFilePath, FileMode.Create))
+                                                    string tmpFilePath = tmpSavePath + "\\" + tmpFileName;
+                                                    using (var fileStream = new FileStream(tmpFilePath, FileMode.Create))
                                                     {
                                                         fileStream.Write(tmpDownloadTask.Result, 0, tmpDownloadTask.Result.Length);
                                                         fileStream.Dispose();
                                                     }
 
-                                                    if (tmpExt.EndsWith("exe") && mCurrnetCASoftware.fileName.Length == 0)
+                                                    if (tmpExt.EndsWith("exe") && mCurrentCASoftware.fileName.Length == 0)
                                                     {
-                                                        mCurrnetCASoftware.fileName = tmpFileName;
-                                                        mCurrnetCASoftware.sourcePath = tmpTmpFilePath;
+                                                        mCurrentCASoftware.fileName = tmpFileName;
+                                                        mCurrentCASoftware.sourcePath = tmpFilePath;
                                                     }
                                                 }
                                             }                                           
@@ -160,25 +160,25 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 
                                             if (tmpSign == mDownloadTaskSign)
                                             {
-                                                if (mCurrnetCASoftware.sourcePath.Length > 0)
+                                                if (mCurrentCASoftware.sourcePath.Length > 0)
                                                 {
                                                     var tmpRecordStr = "";
-                                                    switch (mCurrnetCASoftware.packTool)
+                                                    switch (mCurrentCASoftware.packTool)
                                                     {
                                                         case "Microsoft Windows Installer":
-                                                            InstallHelper.Install4MicrosoftWindowsInstaller(mCurrnetCASoftware.sourcePath, mCurrnetCASoftware.productCode, ref tmpRecordStr);
+                                                            InstallHelper.Install4MicrosoftWindowsInstaller(mCurrentCASoftware.sourcePath, mCurrentCASoftware.productCode, ref tmpRecordStr);
                                                             break;
                                                         case "NSIS":
-                                                            InstallHelper.Install4Nsis(mCurrnetCASoftware.sourcePath, mCurrnetCASoftware.productCode, ref tmpRecordStr);
+                                                            InstallHelper.Install4Nsis(mCurrentCASoftware.sourcePath, mCurrentCASoftware.productCode, ref tmpRecordStr);
                                                             break;
                                                         case "Inno Setup":
-                                                            InstallHelper.Install4InnoSetup(mCurrnetCASoftware.sourcePath, mCurrnetCASoftware.productCode, ref tmpRecordStr);
+                                                            InstallHelper.Install4InnoSetup(mCurrentCASoftware.sourcePath, mCurrentCASoftware.productCode, ref tmpRecordStr);
                                                             break;
                                                         case "WISE":
-                                                            InstallHelper.Install4WISEInstaller(mCurrnetCASoftware.sourcePath, mCurrnetCASoftware.productCode, ref tmpRecordStr);
+                                                            InstallHelper.Install4WISEInstaller(mCurrentCASoftware.sourcePath, mCurrentCASoftware.productCode, ref tmpRecordStr);
                                                             break;
                                                         default:
-                                                            InstallHelper.Install4Default(mCurrnetCASoftware.sourcePath, mCurrnetCASoftware.productCode, ref tmpRecordStr);
+                                                            InstallHelper.Install4Default(mCurrentCASoftware.sourcePath, mCurrentCASoftware.productCode, ref tmpRecordStr);
                                                             break;
                                                     }
 
@@ -187,7 +187,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                         Log("安装记录：" + tmpRecordStr);
                                                     }
                                                     mIsCurrentDownloaded = true;
-                                                    saveCASoftware(mCurrnetCASoftware);
+                                                    saveCASoftware(mCurrentCASoftware);
                                                 }
                                             }
                                             else Log("安装已取消！");
@@ -198,7 +198,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 								tmpJsvData.data.Clear();
 								
 								
-								if (mCurrnetCASoftware?.sourcePath?.Length > 0)  tmpClient = "";
+								if (mCurrentCASoftware?.sourcePath?.Length > 0)  tmpClient = "";
 							}
 							else {
 

@@ -56,7 +56,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
         private void watcher_Changed(object sender, FileSystemEventArgs e)
         {
             //本程序写入时不重新加载
-            if (BaseData.DdIsWriting) return;
+            if (BaseData.DbIsWriting) return;
             //Mono同时派发一次写入的多个事件，逐个加载
             lock (watcher)
             {
@@ -165,7 +165,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
         {
             mCurrentCASoftwareList.RemoveAll(s => s.companyId == software.companyId);
             mCurrentCASoftwareList.Add(software);
-            //监视事件晚于DdIsWriting清除才到达，本程序写入时暂停监视
+            //监视事件晚于DbIsWriting清除才到达，本程序写入时暂停监视
             watcher.EnableRaisingEvents = false;
             writeXmlDB();
             watcher.EnableRaisingEvents = true;

@@ -254,10 +254,10 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                             // as not installed.
                                                             if (pdfExe_productCode != null && pdfExe_productCode.Length > 0)
                                                             {
-                                                                isPdfExe_ok = RegistryHelper.IsExsits(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{pdfExe_productCode}");
+                                                                isPdfExe_ok = RegistryHelper.IsExists(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{pdfExe_productCode}");
                                                                 if (!isPdfExe_ok)
                                                                 {
-                                                                    isPdfExe_ok = RegistryHelper.IsExsits(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{pdfExe_productCode}");
+                                                                    isPdfExe_ok = RegistryHelper.IsExists(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{pdfExe_productCode}");
                                                                     if (isPdfExe_ok)
                                                                     {
                                                                         object reg_productVersion_obj = RegistryHelper.GetValue(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{pdfExe_productCode}", "DisplayVersion");
@@ -370,7 +370,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                             // The OCX counts as installed when the registry key
                                                             // named by the clsid node's regkey attribute exists
                                                             // under HKCR.
-                                                            isPdfOcx_ok = RegistryHelper.IsExsits(Microsoft.Win32.Registry.ClassesRoot, pdfOcx_clsidId);
+                                                            isPdfOcx_ok = RegistryHelper.IsExists(Microsoft.Win32.Registry.ClassesRoot, pdfOcx_clsidId);
                                                             if (isPdfOcx_ok)
                                                             {
                                                                 bool isVersion_suc = false;
@@ -486,13 +486,13 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                                     string productCode = nodeItem.SelectSingleNode("productCode")?.InnerText;
                                                                     if (productCode != null && productCode.Length > 0)
                                                                     {
-                                                                        bool flag = false;
+                                                                        bool isInstalled = false;
                                                                         string productVersion = "1.0.2022.1018";
-                                                                        flag = RegistryHelper.IsExsits(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
-                                                                        if (!flag)
+                                                                        isInstalled = RegistryHelper.IsExists(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
+                                                                        if (!isInstalled)
                                                                         {
-                                                                            flag = RegistryHelper.IsExsits(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
-                                                                            if (flag)
+                                                                            isInstalled = RegistryHelper.IsExists(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
+                                                                            if (isInstalled)
                                                                             {
                                                                                 object reg_productVersion_obj = RegistryHelper.GetValue(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}", "DisplayVersion");
                                                                                 if (reg_productVersion_obj != null)
@@ -509,7 +509,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                                                 productVersion = reg_productVersion_obj.ToString();
                                                                             }
                                                                         }
-                                                                        if (flag)
+                                                                        if (isInstalled)
                                                                         {
                                                                             bool isVersion_suc = false;
                                                                             string versionDate = "2020-10-01 10:20:07";
@@ -602,13 +602,13 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                                     string productCode = nodeItem.SelectSingleNode("productCode")?.InnerText;
                                                                     if (productCode != null && productCode.Length > 0)
                                                                     {
-                                                                        bool flag = false;
+                                                                        bool isInstalled = false;
                                                                         string productVersion = "1.0.2022.1018";
-                                                                        flag = RegistryHelper.IsExsits(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
-                                                                        if (!flag)
+                                                                        isInstalled = RegistryHelper.IsExists(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
+                                                                        if (!isInstalled)
                                                                         {
-                                                                            flag = RegistryHelper.IsExsits(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
-                                                                            if (flag)
+                                                                            isInstalled = RegistryHelper.IsExists(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
+                                                                            if (isInstalled)
                                                                             {
                                                                                 object reg_productVersion_obj = RegistryHelper.GetValue(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}", "DisplayVersion");
                                                                                 if (reg_productVersion_obj != null)
@@ -625,7 +625,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                                                 productVersion = reg_productVersion_obj.ToString();
                                                                             }
                                                                         }
-                                                                        if (flag)
+                                                                        if (isInstalled)
                                                                         {
                                                                             bool isVersion_suc = false;
                                                                             string versionDate = "2020-10-01 10:20:07";
@@ -713,13 +713,13 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                                     string productCode = nodeItem.SelectSingleNode("productCode")?.InnerText;
                                                                     if (productCode != null && productCode.Length > 0)
                                                                     {
-                                                                        bool flag = false;
+                                                                        bool isInstalled = false;
                                                                         string productVersion = "1.0.2022.1018";
-                                                                        flag = RegistryHelper.IsExsits(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
-                                                                        if (!flag)
+                                                                        isInstalled = RegistryHelper.IsExists(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
+                                                                        if (!isInstalled)
                                                                         {
-                                                                            flag = RegistryHelper.IsExsits(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
-                                                                            if (flag)
+                                                                            isInstalled = RegistryHelper.IsExists(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}");
+                                                                            if (isInstalled)
                                                                             {
                                                                                 object reg_productVersion_obj = RegistryHelper.GetValue(Microsoft.Win32.Registry.LocalMachine, $@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCode}", "DisplayVersion");
                                                                                 if (reg_productVersion_obj != null)
@@ -736,7 +736,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                                                                 productVersion = reg_productVersion_obj.ToString();
                                                                             }
                                                                         }
-                                                                        if (flag)
+                                                                        if (isInstalled)
                                                                         {
                                                                             bool isVersion_suc = false;
                                                                             string versionDate = "2020-10-01 10:20:07";

@@ -52,18 +52,17 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                         {
                             Directory.CreateDirectory(tmpPath);
                         }
-                        string _url = url;
-                        Uri u = new Uri(_url);
+                        Uri u = new Uri(url);
                         //获取下载链接的文件名
-                        string fNmae = SystemHelper.GetFileName(_url);
+                        string fName = SystemHelper.GetFileName(url);
                         //获取文件扩展名
-                        string fType = Path.GetExtension(fNmae).ToLower();
+                        string fType = Path.GetExtension(fName).ToLower();
                         //下载
                         var downLoadData = NetworkHelper.DownloadDataAsync(url);
                         if (downLoadData != null && downLoadData.Result.Length > 0)
                         {
                             //本地保存路径
-                            string localPath = tmpPath + "\\" + fNmae;
+                            string localPath = tmpPath + "\\" + fName;
                             using (FileStream fs = new FileStream(localPath, FileMode.Create))
                             {
                                 //写入
@@ -127,7 +126,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                         //下载量统计
                         string url1 = API_URL + "/setDownLoadToolRecord?id=" + id;
                         string ret1 = "";
-                        bool b1 = NetworkHelper.PostAsync(url1, null, "", ref ret1);
+                        NetworkHelper.PostAsync(url1, null, "", ref ret1);
                     });
                     task.Start();
                 }, null);
@@ -202,7 +201,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
         /// 刷新工具列表
         /// </summary>
         [JSFunctin]
-        public void WinToolsResresh()
+        public void WinToolsRefresh()
         {
             //加载数据
             string url = API_URL + "/getTools";
@@ -218,7 +217,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                     {
                         foreach (JsTool item in list)
                         {
-                            MdTool _tmp = new MdTool
+                            BaseData.ToolList.Add(new MdTool
                             {
                                 ID = item.id.ToString(),
                                 ImgUrl = item.imageUrl,
@@ -228,8 +227,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                 ToolSize = item.size,
                                 DbName = item.pname,
                                 DownUrl = item.url
-                            };
-                            BaseData.ToolList.Add(_tmp);
+                            });
                         }
                         list.Clear();
                     }
@@ -343,7 +341,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 
             internal void CheckUsbKeyClient()
             {
-                bool b = false;
+                bool isInstalled = false;
                 //解析数据
                 if (owner.mCurrentUsbKey?.ProductCode == null || owner.mCurrentUsbKey?.ProductCode?.Length == 0)
                 {
@@ -366,7 +364,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                         }
                     }
                     if (datastr.Length == 0)
-                        datastr = ResourceHelper.getHtml("TordeVel.dorvevel.CAHelper.WinClient.Properties.Resources", "db_init");
+                        datastr = ResourceHelper.getHtml(ResourceNameSpace, "db_init");
 
                     if (datastr.Length > 0)
                     {
@@ -395,23 +393,23 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 //检测驱动是否安装，已安装则从UNINSTALL注册表获取数据
                 if (owner.mCurrentUsbKey?.ProductCode != null && owner.mCurrentUsbKey?.ProductCode.Length > 0)
                 {
-                    bool exsits = false;
-                    exsits = RegistryHelper.IsExsits(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + owner.mCurrentUsbKey.ProductCode);
+                    bool exists = false;
+                    exists = RegistryHelper.IsExists(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + owner.mCurrentUsbKey.ProductCode);
 
-                    if (!exsits)
+                    if (!exists)
                     {
-                        exsits = RegistryHelper.IsExsits(Registry.LocalMachine, @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + owner.mCurrentUsbKey.ProductCode);
+                        exists = RegistryHelper.IsExists(Registry.LocalMachine, @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + owner.mCurrentUsbKey.ProductCode);
                     }
-                    if (exsits)
+                    if (exists)
                     {
-                        RegistryKey UsbKeySRep = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + owner.mCurrentUsbKey.ProductCode);
-                        if (UsbKeySRep == null)
+                        RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + owner.mCurrentUsbKey.ProductCode);
+                        if (uninstallKey == null)
                         {
-                            UsbKeySRep = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + owner.mCurrentUsbKey.ProductCode);
+                            uninstallKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + owner.mCurrentUsbKey.ProductCode);
                         }
-                        if (UsbKeySRep != null)
+                        if (uninstallKey != null)
                         {
-                            owner.mCurrnetCASoftware = new MdCASoftware
+                            owner.mCurrentCASoftware = new MdCASoftware
                             {
                                 id = "",
                                 companyId = owner.mCurrentUsbKey.ID,
@@ -420,27 +418,27 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                                 productCode = owner.mCurrentUsbKey.ProductCode,
                                 description = "",
                                 shortcutName = owner.mCurrentUsbKey.ShortcutName,
-                                fileName = UsbKeySRep.GetValue("DisplayName")?.ToString(),
-                                sourcePath = UsbKeySRep.GetValue("InstallSource")?.ToString(),
+                                fileName = uninstallKey.GetValue("DisplayName")?.ToString(),
+                                sourcePath = uninstallKey.GetValue("InstallSource")?.ToString(),
                                 packTool = "",
-                                instPath = UsbKeySRep.GetValue("InstallLocation")?.ToString(),
-                                name = UsbKeySRep.GetValue("DisplayName")?.ToString(),
-                                uninPath = UsbKeySRep.GetValue("UninstallString")?.ToString(),
+                                instPath = uninstallKey.GetValue("InstallLocation")?.ToString(),
+                                name = uninstallKey.GetValue("DisplayName")?.ToString(),
+                                uninPath = uninstallKey.GetValue("UninstallString")?.ToString(),
                                 uninstallName = owner.mCurrentUsbKey.UninstallName,
-                                updateTime = UsbKeySRep.GetValue("InstallDate")?.ToString(),
+                                updateTime = uninstallKey.GetValue("InstallDate")?.ToString(),
                                 updateType = "0",
                                 uninstallType = "0",
                                 md5 = "",
-                                version = UsbKeySRep.GetValue("DisplayVersion")?.ToString()
+                                version = uninstallKey.GetValue("DisplayVersion")?.ToString()
                             };
-                            UsbKeySRep.Close();
+                            uninstallKey.Close();
 
-                            b = true;
+                            isInstalled = true;
                         }
                     }
                 }
 
-                if (b)
+                if (isInstalled)
                 {
                     Thread.Sleep(1000);
                     //“点击重新检测”

@@ -26,7 +26,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
         [JSFunctin]
         public void WinCheckVersion()
         {
-            var mTask = new Task(() =>
+            var task = new Task(() =>
             {
                 var objPath = Application.StartupPath + "\\config.xml";
                 if (File.Exists(objPath))
@@ -132,7 +132,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                     {
                         // The page is notified even when the request failed, using whatever state
                         // the fields hold.
-                        WinCheckVersion2();
+                        WinCheckVersionNotify();
                     }
                     catch (Exception ex)
                     {
@@ -144,14 +144,14 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                     this.Log($"获取版本信息异常：{ex.Message}");
                 }
             });
-            mTask.Start();
+            task.Start();
         }
 
         /// <summary>
         /// This always calls showCheckedVersion, reporting "already latest" when there is no info.
         /// The second argument is 1 only when an update message exists.
         /// </summary>
-        public void WinCheckVersion2()
+        public void WinCheckVersionNotify()
         {
             var info = mCurrentVersionInfo;
             if (string.IsNullOrEmpty(info))
@@ -178,7 +178,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
         [JSFunctin]
         public void WinCheckVersionLoad()
         {
-            var mTask = new Task(() =>
+            var task = new Task(() =>
             {
                 var objPath = Application.StartupPath + "\\config.xml";
                 if (File.Exists(objPath))
@@ -262,7 +262,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
 
                     try
                     {
-                        WinCheckVersionLoad2();
+                        WinCheckVersionLoadNotify();
                     }
                     catch (Exception ex)
                     {
@@ -274,9 +274,9 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                     this.Log($"获取版本信息异常：{ex.Message}");
                 }
             });
-            mTask.Start();
+            task.Start();
         }
-        public void WinCheckVersionLoad2()
+        public void WinCheckVersionLoadNotify()
         {
             var info = mCurrentVersionInfo;
             if (string.IsNullOrEmpty(info))
@@ -315,7 +315,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 // Passes the Base64 URL built during the version check.
                 si.Arguments = mCurrentVersionUrl;
                 si.WindowStyle = ProcessWindowStyle.Minimized;
-                var mOtherProcess = Process.Start(si);
+                Process.Start(si);
                 // The tray icon is hidden before exit so it does not linger after the process
                 // ends. isExit marks this as a real exit rather than a minimize-to-tray close.
                 if (mNotifyIcon != null) this.mNotifyIcon.Visible = false;

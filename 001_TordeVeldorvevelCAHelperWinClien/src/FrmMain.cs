@@ -62,10 +62,10 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
         /// <summary>
         /// 判断是否已经收集了USBKEY信息
         /// </summary>
-        private Boolean isReadUsekey = false;
+        private Boolean isReadUsbkey = false;
 
         private MdCAUsbKey mCurrentUsbKey = null;
-        private MdCASoftware mCurrnetCASoftware = null;
+        private MdCASoftware mCurrentCASoftware = null;
 
         private XmlDocument mCurrentXmlDB = new XmlDocument();
         private List<MdCACertificate> mCurrentCertificateList = new List<MdCACertificate>();
@@ -164,7 +164,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 this.TopMost = true;
                 mShadowSkin.TopMost = this.TopMost;
                 mShadowSkin.ChangeVisible(true);
-                mShadowSkin.ChangeLoaction(this.Location.X, this.Location.Y);
+                mShadowSkin.ChangeLocation(this.Location.X, this.Location.Y);
             }
         }
 
@@ -175,7 +175,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                 // The shadow is resized first and then moved, so it stays aligned with the form's
                 // new bounds.
                 mShadowSkin.ChangeSize(this.Width, this.Height);
-                mShadowSkin.ChangeLoaction(this.Location.X, this.Location.Y);
+                mShadowSkin.ChangeLocation(this.Location.X, this.Location.Y);
             }
         }
 
@@ -263,12 +263,12 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
         {
             // Every {{...}} placeholder must be replaced before the HTML is assigned. When a list
             // is empty, its placeholder is replaced with an empty string or a fallback block.
-            var html1 = ResourceHelper.getHtml(ResourceNameSpace, "index");
+            var html = ResourceHelper.getHtml(ResourceNameSpace, "index");
 
-            html1 = html1.Replace("{{ComputerName}}", SystemHelper.GetComputerName());
-            html1 = html1.Replace("{{IPAddress}}", NetworkHelper.GetAddressIP());
-            html1 = html1.Replace("{{AppWindowZoom}}", BaseData.WindowZoom.ToString());
-            html1 = html1.Replace("{{AppJqueryScript}}", "<script>" + ResourceHelper.getHtml(ResourceNameSpace, "jquery") + "</script>");
+            html = html.Replace("{{ComputerName}}", SystemHelper.GetComputerName());
+            html = html.Replace("{{IPAddress}}", NetworkHelper.GetAddressIP());
+            html = html.Replace("{{AppWindowZoom}}", BaseData.WindowZoom.ToString());
+            html = html.Replace("{{AppJqueryScript}}", "<script>" + ResourceHelper.getHtml(ResourceNameSpace, "jquery") + "</script>");
 
             if (BaseData.LinkList != null && BaseData.LinkList.Count > 0)
             {
@@ -286,39 +286,39 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
                         sb.AppendLine("<div class='item' onclick='WinOpenUrl(\"" + link.WebUrl + "\")'>" + link.Title + "</div>");
                     }
                 }
-                html1 = html1.Replace("{{APPYWBL}}", sb.ToString());
+                html = html.Replace("{{APPYWBL}}", sb.ToString());
             }
             else
             {
-                html1 = html1.Replace("{{APPYWBL}}", "");
+                html = html.Replace("{{APPYWBL}}", "");
             }
 
             if (BaseData.ToolList != null && BaseData.ToolList.Count > 0)
             {
                 StringBuilder sb = new StringBuilder();
-                foreach (MdTool link in BaseData.ToolList)
+                foreach (MdTool tool in BaseData.ToolList)
                 {
                     // Tools with a blank DownUrl are skipped. If every tool is blank, APPTOOLS
                     // becomes empty rather than showing the "no tools" fallback.
-                    if (link.DownUrl.Trim().Length > 0)
+                    if (tool.DownUrl.Trim().Length > 0)
                     {
                         sb.AppendLine("<div class='tools-item'>"
-                            + "<div class='tools-img'><img src='" + link.ImgUrl + "' /></div>"
-                            + "<div class='tools-info'><h1>" + link.ToolName + "</h1><p><span>版本：<em>v" + link.Version + "</em></span><span>更新：<em>" + link.FbTime + "</em></span></p></div>"
-                            + "<div class='tools-size'>" + link.ToolSize + "</div>"
-                            + "<div class='tools-btn'><span id='tbtn_" + link.ID + "' onclick='tool_downbtn_action(" + link.ID + ",\"" + link.DbName + "\",\"" + link.DownUrl + "\")'>下载安装</span></div>"
+                            + "<div class='tools-img'><img src='" + tool.ImgUrl + "' /></div>"
+                            + "<div class='tools-info'><h1>" + tool.ToolName + "</h1><p><span>版本：<em>v" + tool.Version + "</em></span><span>更新：<em>" + tool.FbTime + "</em></span></p></div>"
+                            + "<div class='tools-size'>" + tool.ToolSize + "</div>"
+                            + "<div class='tools-btn'><span id='tbtn_" + tool.ID + "' onclick='tool_downbtn_action(" + tool.ID + ",\"" + tool.DbName + "\",\"" + tool.DownUrl + "\")'>下载安装</span></div>"
                             + "</div>");
                     }
                 }
-                html1 = html1.Replace("{{APPTOOLS}}", sb.ToString());
+                html = html.Replace("{{APPTOOLS}}", sb.ToString());
             }
             else
             {
-                html1 = html1.Replace("{{APPTOOLS}}", "<div class='no-tools'><img src='data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAEQAAAA1CAYAAAD4bU3WAAAAGXRFWHRTb2Z0d2FyZQBBZG9iZSBJbWFnZVJlYWR5ccllPAAAAyNpVFh0WE1MOmNvbS5hZG9iZS54bXAAAAAAADw/eHBhY2tldCBiZWdpbj0i77u/IiBpZD0iVzVNME1wQ2VoaUh6cmVTek5UY3prYzlkIj8+IDx4OnhtcG1ldGEgeG1sbnM6eD0iYWRvYmU6bnM6bWV0YS8iIHg6eG1wdGs9IkFkb2JlIFhNUCBDb3JlIDYuMC1jMDAzIDc5LjE2NDUyNywgMjAyMC8xMC8xNS0xNzo0ODozMiAgICAgICAgIj4gPHJkZjpSREYgeG1sbnM6cmRmPSJodHRwOi8vd3d3LnczLm9yZy8xOTk5LzAyLzIyLXJkZi1zeW50YXgtbnMjIj4gPHJkZjpEZXNjcmlwdGlvbiByZGY6YWJvdXQ9IiIgeG1sbnM6eG1wPSJodHRwOi8vbnMuYWRvYmUuY29tL3hhcC8xLjAvIiB4bWxuczp4bXBNTT0iaHR0cDovL25zLmFkb2JlLmNvbS94YXAvMS4wL21tLyIgeG1sbnM6c3RSZWY9Imh0dHA6Ly9ucy5hZG9iZS5jb20veGFwLzEuMC9zVHlwZS9SZXNvdXJjZVJlZiMiIHhtcDpDcmVhdG9yVG9vbD0iQWRvYmUgUGhvdG9zaG9wIDIyLjEgKFdpbmRvd3MpIiB4bXBNTTpJbnN0YW5jZUlEPSJ4bXAuaWlkOjE2MkE2MTRFNzdGRjExRUJBQTAwOUFDMzMyMEVCMTFDIiB4bXBNTTpEb2N1bWVudElEPSJ4bXAuZGlkOjE2MkE2MTRGNzdGRjExRUJBQTAwOUFDMzMyMEVCMTFDIj4gPHhtcE1NOkRlcml2ZWRGcm9tIHN0UmVmOmluc3RhbmNlSUQ9InhtcC5paWQ6MTYyQTYxNEM3N0ZGMTFFQkFBMDA5QUMzMzIwRUIxMUMiIHN0UmVmOmRvY3VtZW50SUQ9InhtcC5kaWQ6MTYyQTYxNEQ3N0ZGMTFFQkFBMDA5QUMzMzIwRUIxMUMiLz4gPC9yZGY6RGVzY3JpcHRpb24+IDwvcmRmOlJERj4gPC94OnhtcG1ldGE+IDw/eHBhY2tldCBlbmQ9InIiPz6Y/3K3AAAHiUlEQVR42uybe2wUVRTGZ9sCpYW2ElpaikWKaCCIAZ+JlcQYo9EQ/EMToxE1iGAiiaBGFEWEKBJEY4yiQlRMRA0q6j+IaKKCUfCVKBpf9EFJ3y3l0ScteH7Duc1l2G1nZ5fdinuSj9nZeezc737ncc+U0PHjx53/kKUJcnXbfLp+IN52lWCZbuNh5wuWC74Q9ApaBE2Cd08HIaFYFVJeXu5uS0tLC2XznmCmdfgVOX5vkPvK/dK5XnC3/f2xY8dOzGSaO5c3C94fdApRMjZDRnd3t3PgwAFzaIEcWxfgfiWy+RIymLDDhw87tbW1TkVFhVNZWWnf/8p4KyQjDmTw8B8ILoYMHry3t9fF6NGjDSmOX6XIuVmyeVtQxv3q6+udo0ePJjRIxWKQsQUyurq6+sjADh065DQ1NdlKedXnPdcZMmpqahJKRqyEoK5PBTO8ZBiDlIaGBrN7z0CkyPHLZDMHN0EZJl54LT093XxsGEyErBZM7ujocMmI9PBHjhzxkrKhn3veZYiMpIwRI0Y4eXl5ZnfnYCKkjH9aWloikmGTwoxrRpvbDylukCSIRiKjoKDA7L4mcekr2c4TvCX42MKDyUi7awWLcZO6ujoHtxnIsrKynDFjxjihUIjdieUmZ59wl7PgF3LJJD7ImC/XEHxvjfBzDwmeTaRCHqAGwJ+LioqcYcOGDXhBe3u7q5YIKXM8//T09Jw6a0Jgfn5+WDIgsLGx0VWggdoNycgyFEabKJIgJTMzs9+TR44c6UKsTbDD74+gYrKO2nabDOIXLtbW1uYC0mOpUWIuzGS2brNJGT58eMRzeWB1rWwKOa1hjFW5qSsjfGlE8FbbbJPhdVUrA+1PWqWqpGxE2oWFhW6sCGeeQcwgbQspE/UelJ9/QOyQIUNOufbgwYNOc3OzqwDcKhwZmDUhOwIF1b1790ZzPoFigiCsb4wfP36FzNAsU0fw8KRIJG3XKAya4MrDy7mVUoovzMnJmSvquJHj1dXVgQuysWPHuq7b2dm5XAo71PSPoDvehKTrinORyj2iEfyIE5CCzFGLXdLbgRI1QQqDRxVcQ82CawUxk4n4vf37+zymVbBS8DzhKF4u84LgsYHIwIj4KIIBQwbyHjp0qBtfLP92B0+6hjRDBqoKSga/oWsnt7CzLE9LhA3xUshswUfW/i7BKhMEI5nINjs3N3eGDPB3edA14ibTwymFQTCzkGEFzqgsOzvbVSauKPfeWlVV9SjhRDBL8Ih16nWCbbEQAru/4Zq6T5Pm+mh80tMeKLNJYRAMJlKAtAeM0uxzUCDuJrHHDuKbNMDb9qLgPv1cLZiKiIIS8qbgDv1MPT1JUB9jz8QlBTAgyLBqjFMMBTFo42ZGXZ70XCF4SchYGy60CP60JpUF5oIgMeRqiwzs6aBkaFqt00JuJ/5OJmB53x8Zo0aN6iNDbDeqgAiLjO2CJYJpEchwl1Iet5nv6er5Ugj+9yvrDd1ncTFZ0BmHrloZWQVlhCvT+3xV0jWEhFHsk5Q0ghohocdvNtXYd4nuo5gLBV1+FfKERYajsxALGVSkn9iNn/7IQBWGDMijKNNF6J2Cp4SIfVGQ4Wi6vd/TuF7qVyHTBD9a7cVvBVf4yeERyJioXbULCIqkWm8jybveIdhCGK0FsxjExahbtLlMY/l2ISXaSXpHcIt+pvKbrkkjokKQ1npPr3VRDGQwE1shQyrHsF21cOmTWoTCCjKoXYgdnutvoo+rLYNo7GFL6awPXtYxRySEjtWlHkZ3BSRjiqbpSQN11UyvhCqztbX1pPZhSUmJU1xc7AZSFGa5G+l/i8Ymv7ZPO33GZnr7KbbLUHP8RfWt+53qa/sCkEGu/4ZwwHrG6paFNdIv7kCFazWm+zINAdYOxJDD+WQrsZ9QjLhPhc/Hy9JxFlt92XO1rDhJIUstMrDnYiDjF8hA8sSM/sigscRCj2DLatZ8Z1a8xBHAPuU/W89ql1XzNvndTJ+P2K6uY6xAk8ZJLkO3aqF1EvXGMwGTCo2ZkKfjHnH9YQIlayBDHN/hJqYLhxtBlk0KsQT30XJ/UpQNoU2eULBYcLbtMix85lonzPO7GOIllMeMQkJO4uxvLc6iyTqXawZ17AoWhRQJ5lgHKMhej+Hh9mjq/tpHdiLl8f52nf6u/XqBynO35zuyy0YKX0v+LNauDZCCv1Ol2AmlCIU8Lh9WWAfqYinRwxgP+qFgjagpUPqWwYa0/J6tTap4WY42vIwty9AS1rZCRTyNN3KNgjcCXu9WqAlwvelpThxeePu0CTFcOyVBz5iW5iTOzkkSmYnvuvu06yQWpAeIH8SMa85EQvI1kkdr8zX4nXGEYKtlxkujUAc9mJWJfMBEE0KT43MZ6FQfZLA0/yyR6kgGISZA7pIBrxIUhSFinGCNVpHjEv1wGU5yLEsXVEtk8Ht0ERnSNdUUJ4mW4STfpioGhaU5KUsRkiIkRUiKkBQhp5OQjhQNfdYNId+neOiznyGELlZDigv3f2ithxD++o8/cq39H5NBH5k3gU2mdP9BcJ5z4rXeRU58G7mD2XjTxZs//hDYfav+rwADAI1lp9KWMSwbAAAAAElFTkSuQmCC' /><p>暂无工具可下载</p></div>");
+                html = html.Replace("{{APPTOOLS}}", "<div class='no-tools'><img src='data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAEQAAAA1CAYAAAD4bU3WAAAAGXRFWHRTb2Z0d2FyZQBBZG9iZSBJbWFnZVJlYWR5ccllPAAAAyNpVFh0WE1MOmNvbS5hZG9iZS54bXAAAAAAADw/eHBhY2tldCBiZWdpbj0i77u/IiBpZD0iVzVNME1wQ2VoaUh6cmVTek5UY3prYzlkIj8+IDx4OnhtcG1ldGEgeG1sbnM6eD0iYWRvYmU6bnM6bWV0YS8iIHg6eG1wdGs9IkFkb2JlIFhNUCBDb3JlIDYuMC1jMDAzIDc5LjE2NDUyNywgMjAyMC8xMC8xNS0xNzo0ODozMiAgICAgICAgIj4gPHJkZjpSREYgeG1sbnM6cmRmPSJodHRwOi8vd3d3LnczLm9yZy8xOTk5LzAyLzIyLXJkZi1zeW50YXgtbnMjIj4gPHJkZjpEZXNjcmlwdGlvbiByZGY6YWJvdXQ9IiIgeG1sbnM6eG1wPSJodHRwOi8vbnMuYWRvYmUuY29tL3hhcC8xLjAvIiB4bWxuczp4bXBNTT0iaHR0cDovL25zLmFkb2JlLmNvbS94YXAvMS4wL21tLyIgeG1sbnM6c3RSZWY9Imh0dHA6Ly9ucy5hZG9iZS5jb20veGFwLzEuMC9zVHlwZS9SZXNvdXJjZVJlZiMiIHhtcDpDcmVhdG9yVG9vbD0iQWRvYmUgUGhvdG9zaG9wIDIyLjEgKFdpbmRvd3MpIiB4bXBNTTpJbnN0YW5jZUlEPSJ4bXAuaWlkOjE2MkE2MTRFNzdGRjExRUJBQTAwOUFDMzMyMEVCMTFDIiB4bXBNTTpEb2N1bWVudElEPSJ4bXAuZGlkOjE2MkE2MTRGNzdGRjExRUJBQTAwOUFDMzMyMEVCMTFDIj4gPHhtcE1NOkRlcml2ZWRGcm9tIHN0UmVmOmluc3RhbmNlSUQ9InhtcC5paWQ6MTYyQTYxNEM3N0ZGMTFFQkFBMDA5QUMzMzIwRUIxMUMiIHN0UmVmOmRvY3VtZW50SUQ9InhtcC5kaWQ6MTYyQTYxNEQ3N0ZGMTFFQkFBMDA5QUMzMzIwRUIxMUMiLz4gPC9yZGY6RGVzY3JpcHRpb24+IDwvcmRmOlJERj4gPC94OnhtcG1ldGE+IDw/eHBhY2tldCBlbmQ9InIiPz6Y/3K3AAAHiUlEQVR42uybe2wUVRTGZ9sCpYW2ElpaikWKaCCIAZ+JlcQYo9EQ/EMToxE1iGAiiaBGFEWEKBJEY4yiQlRMRA0q6j+IaKKCUfCVKBpf9EFJ3y3l0ScteH7Duc1l2G1nZ5fdinuSj9nZeezc737ncc+U0PHjx53/kKUJcnXbfLp+IN52lWCZbuNh5wuWC74Q9ApaBE2Cd08HIaFYFVJeXu5uS0tLC2XznmCmdfgVOX5vkPvK/dK5XnC3/f2xY8dOzGSaO5c3C94fdApRMjZDRnd3t3PgwAFzaIEcWxfgfiWy+RIymLDDhw87tbW1TkVFhVNZWWnf/8p4KyQjDmTw8B8ILoYMHry3t9fF6NGjDSmOX6XIuVmyeVtQxv3q6+udo0ePJjRIxWKQsQUyurq6+sjADh065DQ1NdlKedXnPdcZMmpqahJKRqyEoK5PBTO8ZBiDlIaGBrN7z0CkyPHLZDMHN0EZJl54LT093XxsGEyErBZM7ujocMmI9PBHjhzxkrKhn3veZYiMpIwRI0Y4eXl5ZnfnYCKkjH9aWloikmGTwoxrRpvbDylukCSIRiKjoKDA7L4mcekr2c4TvCX42MKDyUi7awWLcZO6ujoHtxnIsrKynDFjxjihUIjdieUmZ59wl7PgF3LJJD7ImC/XEHxvjfBzDwmeTaRCHqAGwJ+LioqcYcOGDXhBe3u7q5YIKXM8//T09Jw6a0Jgfn5+WDIgsLGx0VWggdoNycgyFEabKJIgJTMzs9+TR44c6UKsTbDD74+gYrKO2nabDOIXLtbW1uYC0mOpUWIuzGS2brNJGT58eMRzeWB1rWwKOa1hjFW5qSsjfGlE8FbbbJPhdVUrA+1PWqWqpGxE2oWFhW6sCGeeQcwgbQspE/UelJ9/QOyQIUNOufbgwYNOc3OzqwDcKhwZmDUhOwIF1b1790ZzPoFigiCsb4wfP36FzNAsU0fw8KRIJG3XKAya4MrDy7mVUoovzMnJmSvquJHj1dXVgQuysWPHuq7b2dm5XAo71PSPoDvehKTrinORyj2iEfyIE5CCzFGLXdLbgRI1QQqDRxVcQ82CawUxk4n4vf37+zymVbBS8DzhKF4u84LgsYHIwIj4KIIBQwbyHjp0qBtfLP92B0+6hjRDBqoKSga/oWsnt7CzLE9LhA3xUshswUfW/i7BKhMEI5nINjs3N3eGDPB3edA14ibTwymFQTCzkGEFzqgsOzvbVSauKPfeWlVV9SjhRDBL8Ih16nWCbbEQAru/4Zq6T5Pm+mh80tMeKLNJYRAMJlKAtAeM0uxzUCDuJrHHDuKbNMDb9qLgPv1cLZiKiIIS8qbgDv1MPT1JUB9jz8QlBTAgyLBqjFMMBTFo42ZGXZ70XCF4SchYGy60CP60JpUF5oIgMeRqiwzs6aBkaFqt00JuJ/5OJmB53x8Zo0aN6iNDbDeqgAiLjO2CJYJpEchwl1Iet5nv6er5Ugj+9yvrDd1ncTFZ0BmHrloZWQVlhCvT+3xV0jWEhFHsk5Q0ghohocdvNtXYd4nuo5gLBV1+FfKERYajsxALGVSkn9iNn/7IQBWGDMijKNNF6J2Cp4SIfVGQ4Wi6vd/TuF7qVyHTBD9a7cVvBVf4yeERyJioXbULCIqkWm8jybveIdhCGK0FsxjExahbtLlMY/l2ISXaSXpHcIt+pvKbrkkjokKQ1npPr3VRDGQwE1shQyrHsF21cOmTWoTCCjKoXYgdnutvoo+rLYNo7GFL6awPXtYxRySEjtWlHkZ3BSRjiqbpSQN11UyvhCqztbX1pPZhSUmJU1xc7AZSFGa5G+l/i8Ymv7ZPO33GZnr7KbbLUHP8RfWt+53qa/sCkEGu/4ZwwHrG6paFNdIv7kCFazWm+zINAdYOxJDD+WQrsZ9QjLhPhc/Hy9JxFlt92XO1rDhJIUstMrDnYiDjF8hA8sSM/sigscRCj2DLatZ8Z1a8xBHAPuU/W89ql1XzNvndTJ+P2K6uY6xAk8ZJLkO3aqF1EvXGMwGTCo2ZkKfjHnH9YQIlayBDHN/hJqYLhxtBlk0KsQT30XJ/UpQNoU2eULBYcLbtMix85lonzPO7GOIllMeMQkJO4uxvLc6iyTqXawZ17AoWhRQJ5lgHKMhej+Hh9mjq/tpHdiLl8f52nf6u/XqBynO35zuyy0YKX0v+LNauDZCCv1Ol2AmlCIU8Lh9WWAfqYinRwxgP+qFgjagpUPqWwYa0/J6tTap4WY42vIwty9AS1rZCRTyNN3KNgjcCXu9WqAlwvelpThxeePu0CTFcOyVBz5iW5iTOzkkSmYnvuvu06yQWpAeIH8SMa85EQvI1kkdr8zX4nXGEYKtlxkujUAc9mJWJfMBEE0KT43MZ6FQfZLA0/yyR6kgGISZA7pIBrxIUhSFinGCNVpHjEv1wGU5yLEsXVEtk8Ht0ERnSNdUUJ4mW4STfpioGhaU5KUsRkiIkRUiKkBQhp5OQjhQNfdYNId+neOiznyGELlZDigv3f2ithxD++o8/cq39H5NBH5k3gU2mdP9BcJ5z4rXeRU58G7mD2XjTxZs//hDYfav+rwADAI1lp9KWMSwbAAAAAElFTkSuQmCC' /><p>暂无工具可下载</p></div>");
             }
 
 
-            mb.HTML = html1;
+            mb.HTML = html;
         }
 
 
@@ -495,7 +495,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
             {
                 // The flag stays true while the file is being built and written. The finally block
                 // clears it, even when an exception is thrown.
-                BaseData.DdIsWriting = true;
+                BaseData.DbIsWriting = true;
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\" ?>");
                 sb.AppendLine("<root>");
@@ -611,7 +611,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient
             }
             finally
             {
-                BaseData.DdIsWriting = false;
+                BaseData.DbIsWriting = false;
             }
         }
 

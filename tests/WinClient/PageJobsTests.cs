@@ -228,13 +228,13 @@ namespace CAHelper.Tests.WinClient
         {
             TestSupport.Api(Data(V(1, 0, "1.0.0"), "[{\"id\":3,\"name\":\"证书查看工具\",\"imageUrl\":\"\",\"fbsj\":\"2026-11-20\",\"version\":\"1.0.0\",\"size\":\"12KB\",\"pname\":\"NSIS\",\"url\":\"" + TestSupport.ApiUrl + "/files/installer.exe\"},{\"id\":4,\"name\":\"无链接工具\",\"url\":\"\"}]"));
             ClientHost.Start();
-            ClientHost.Run("WinToolsResresh()");
+            ClientHost.Run("WinToolsRefresh()");
             Assert.True(ClientHost.LogShows("showToolTab("));
             Assert.Contains("<h1>证书查看工具</h1>", Log());
             Assert.Contains("tool_downbtn_action(3,\"NSIS\",\"" + TestSupport.ApiUrl + "/files/installer.exe\")", Log());
             Assert.DoesNotContain("无链接工具", Log());
             TestSupport.Api(Data(V(1, 0, "1.0.0")));
-            ClientHost.Run("WinToolsResresh()");
+            ClientHost.Run("WinToolsRefresh()");
             Assert.True(TestSupport.WaitFor(() => Log().Contains("暂无工具可下载"), 10));
         }
 

@@ -15,7 +15,7 @@ using Xunit;
 namespace CAHelper.Tests.WinClient
 {
     /// <summary>
-    /// Issue 5: the client's CA key jobs, run in-process (ClientHost) against the USB device file
+    /// The client's CA key jobs, run in-process (ClientHost) against the USB device file
     /// (USB_DEVICES), the API stand-in and Mono's registry. The client's folder is out/tests.
     /// </summary>
     public class UsbKeyTests : IDisposable
@@ -155,7 +155,7 @@ namespace CAHelper.Tests.WinClient
             {
                 InstallDriver(55, "installer.exe");
                 // the installed driver is saved, and the client's own write does not reload the file
-                var item = (MdCASoftware)Get("mCurrnetCASoftware");
+                var item = (MdCASoftware)Get("mCurrentCASoftware");
                 Assert.Equal("55", item.companyId);
                 saved = JsonConvert.SerializeObject(item);
                 Thread.Sleep(2000);

@@ -62,8 +62,8 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.BLL
         {
             string productCode = mCurrentUsbKey?.ProductCode;
             if (string.IsNullOrEmpty(productCode)) return null;
-            if (RegistryHelper.IsExsits(Registry.LocalMachine, UninstallPath + productCode)) return UninstallPath + productCode;
-            if (RegistryHelper.IsExsits(Registry.LocalMachine, UninstallPath32 + productCode)) return UninstallPath32 + productCode;
+            if (RegistryHelper.IsExists(Registry.LocalMachine, UninstallPath + productCode)) return UninstallPath + productCode;
+            if (RegistryHelper.IsExists(Registry.LocalMachine, UninstallPath32 + productCode)) return UninstallPath32 + productCode;
             return null;
         }
 

@@ -37,6 +37,6 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Base
         /// <summary>
         /// 本地数据正在写入
         /// </summary>
-        public static bool DdIsWriting = false;
+        public static bool DbIsWriting = false;
     }
 }

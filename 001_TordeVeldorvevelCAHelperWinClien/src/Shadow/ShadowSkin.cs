@@ -92,7 +92,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Shadow
         {
             var iFlags = Win32.GetWindowLong(this.Handle, Win32.GWL_EXSTYLE);
             // Adds the layered and transparent bits to the existing extended style.
-            var iRet = Win32.SetWindowLong(Handle, Win32.GWL_EXSTYLE, iFlags | 524320);
+            Win32.SetWindowLong(Handle, Win32.GWL_EXSTYLE, iFlags | 524320);
         }
 
         //修改大小
@@ -106,16 +106,16 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Shadow
         }
 
         //修改位置
-        public void ChangeLoaction(int left, int top)
+        public void ChangeLocation(int left, int top)
         {
             // Same 5 px offset as the constructor; no redraw is needed for a move.
             this.Location = new Point(left - 5, top - 5);
         }
 
         //修改隐显
-        public void ChangeVisible(bool visble)
+        public void ChangeVisible(bool visible)
         {
-            this.Visible = visble;
+            this.Visible = visible;
         }
 
 

@@ -23,9 +23,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Utils
             {
                 using (var httpClient = new HttpClient(httpClientHandler))
                 {
-                    string param = postParaJsonStr;
-
-                    using (HttpContent httpContent = new StringContent(param))
+                    using (HttpContent httpContent = new StringContent(postParaJsonStr))
                     {
                         httpContent.Headers.ContentType.CharSet = "UTF-8";
                         httpContent.Headers.ContentType.MediaType = "application/x-www-form-urlencoded";//设置Content-Type头

@@ -10,7 +10,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Utils
         /// <summary>
         /// 判断注册表项是否存在
         /// </summary>
-        public static bool IsExsits(RegistryKey root, string subKey)
+        public static bool IsExists(RegistryKey root, string subKey)
         {
             using (RegistryKey key = root.OpenSubKey(subKey))
             {

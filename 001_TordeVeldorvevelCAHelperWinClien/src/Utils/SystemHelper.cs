@@ -110,9 +110,9 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Utils
         /// <param name="fileContent">文件内容</param>
         /// <param name="fileAppend">true：追加，false：重写</param>
         /// <returns></returns>
-        public static string WirteFile(string filePath, string fileContent, bool fileAppend)
+        public static string WriteFile(string filePath, string fileContent, bool fileAppend)
         {
-            string fileWirteResult = "";
+            string fileWriteResult = "";
             // Encoding.UTF8 writes a byte-order mark when it starts a new or overwritten file.
             // When appending to a non-empty file, no mark is added in the middle.
             using (StreamWriter sw = new StreamWriter(filePath, fileAppend, Encoding.UTF8))
@@ -120,7 +120,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Utils
                 sw.Write(fileContent);
                 sw.Dispose();
             }
-            return fileWirteResult;
+            return fileWriteResult;
         }
 
         #endregion

@@ -84,7 +84,7 @@ namespace TordeVel.dorvevel.CAHelper.WinClient.Utils
         /// </summary>
         /// <param name="issuer"></param>
         /// <returns></returns>
-        public static MdCACertificate[] CheckedCertificate2(string issuer)
+        public static MdCACertificate[] CheckedCertificate(string issuer)
         {
             List<MdCACertificate> certList = new List<MdCACertificate>();
             X509Store x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
