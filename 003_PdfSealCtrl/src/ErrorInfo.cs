@@ -1,5 +1,5 @@
 /// <summary>
-/// Pairs a numeric error code with its readable message for lookup in Global.ErrDInfoTable.
+/// Pairs a numeric error code with its readable message for lookup in Global.ErrInfoTable.
 /// </summary>
 class ErrorInfo
 {

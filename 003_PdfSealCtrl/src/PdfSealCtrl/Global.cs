@@ -9,7 +9,7 @@ namespace PdfSealCtrl
         public static int ERR_PDF_ISENCRYPTED = unchecked((int)0x60001001);
         public static int ERR_IMAGE_DATA = unchecked((int)0x60001002);
         public static int ERR_PDF_NOOPENED = unchecked((int)0x60001003);
-        public static int ERR_FILEDNAME_NOEXIST = unchecked((int)0x60001004);  //域名不存在
+        public static int ERR_FIELDNAME_NOEXIST = unchecked((int)0x60001004);  //域名不存在
         public static int ERR_SEAL_INDEX_INVALID = unchecked((int)0x60001005);  //印章索引无效
         public static int ERR_SEAL_NOTLAST = unchecked((int)0x60001006);  //签章不是最后一个
         public static int ERR_SEAL_TYPE_INVALID = unchecked((int)0x60001007);  //印章类型无效
@@ -40,11 +40,11 @@ namespace PdfSealCtrl
         /// Lookup is linear and returns the first match, so a repeated code only costs an extra
         /// entry and the later message is never seen.
         /// </summary>
-        public static ErrorInfo[] ErrDInfoTable = { 
+        public static ErrorInfo[] ErrInfoTable = { 
                         new ErrorInfo(ERR_PDF_ISENCRYPTED, "文件已被加密"),
                         new ErrorInfo(ERR_IMAGE_DATA, "图片数据无效"),
                         new ErrorInfo(ERR_PDF_NOOPENED, "PDF未打开"),
-                        new ErrorInfo(ERR_FILEDNAME_NOEXIST, "域名不存在"),
+                        new ErrorInfo(ERR_FIELDNAME_NOEXIST, "域名不存在"),
                         new ErrorInfo(ERR_SEAL_INDEX_INVALID, "印章索引无效"),
                         new ErrorInfo(ERR_SEAL_NOTLAST, "签章不是最后一个"),
                         new ErrorInfo(ERR_SEAL_TYPE_INVALID, "印章类型无效"),
@@ -80,10 +80,10 @@ namespace PdfSealCtrl
         public static string GetErrorMsg(uint iErrCode)
         {
             // Table order decides which message wins if a code appears more than once.
-            for (int i = 0; i < ErrDInfoTable.Length; i++)
+            for (int i = 0; i < ErrInfoTable.Length; i++)
             {
-                if (ErrDInfoTable[i].ErrorNo == iErrCode)
-                    return ErrDInfoTable[i].ErrorMsg;
+                if (ErrInfoTable[i].ErrorNo == iErrCode)
+                    return ErrInfoTable[i].ErrorMsg;
             }
 
             // Codes with no table entry give an empty string rather than an exception.

@@ -66,18 +66,18 @@ namespace PdfSealCtrl
             return mReader != null;
         }
 
-        public static int SignSeal(string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string imgPath, int isRsa, int isMulSign, int fileSize)
+        public static int SignSeal(string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPosY, string imgPath, int isRsa, int isMulSign, int fileSize)
         {
             byte[] img = ReadImage(imgPath);
             if (img == null) return Global.ERR_IMAGE_DATA;
-            return SignDocument(strSignedPdfPath, strSignCert, iPage, iPosX, iPoxY, img, isRsa == 1 ? SEAL_RSA : SEAL_SM2, isRsa, isMulSign, fileSize);
+            return SignDocument(strSignedPdfPath, strSignCert, iPage, iPosX, iPosY, img, isRsa == 1 ? SEAL_RSA : SEAL_SM2, isRsa, isMulSign, fileSize);
         }
 
-        public static int SignPkcs7(string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string imgPath, int isRsa, int isMulSign, int fileSize)
+        public static int SignPkcs7(string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPosY, string imgPath, int isRsa, int isMulSign, int fileSize)
         {
             byte[] img = ReadImage(imgPath);
             if (img == null) return Global.ERR_IMAGE_DATA;
-            return SignDocument(strSignedPdfPath, strSignCert, iPage, iPosX, iPoxY, img, SEAL_PKCS7, isRsa, isMulSign, fileSize);
+            return SignDocument(strSignedPdfPath, strSignCert, iPage, iPosX, iPosY, img, SEAL_PKCS7, isRsa, isMulSign, fileSize);
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace PdfSealCtrl
                 return Global.ERR_STREAM_OPEN;
             }
             AcroFields fields = reader.AcroFields;
-            if (!fields.GetSignatureNames().Contains(fieldName)) return Global.ERR_FILEDNAME_NOEXIST;
+            if (!fields.GetSignatureNames().Contains(fieldName)) return Global.ERR_FIELDNAME_NOEXIST;
             if (fields.GetRevision(fieldName) != fields.TotalRevisions) return Global.ERR_SEAL_NOTLAST;
             if (iRemoveMulSign == 0 && GetNumber(reader, fieldName, MULSIGN, 0) == 1) return Global.ERR_MULTISIGNED_NOTREMOVED;
             // 盖章以追加方式写入：签名内容之前的最后一个 %%EOF 就是上一版本的结尾
@@ -586,7 +586,7 @@ namespace PdfSealCtrl
         private static int CheckField(string fieldName)
         {
             if (mReader == null) return Global.ERR_PDF_NOOPENED;
-            return mReader.AcroFields.GetSignatureNames().Contains(fieldName) ? 0 : Global.ERR_FILEDNAME_NOEXIST;
+            return mReader.AcroFields.GetSignatureNames().Contains(fieldName) ? 0 : Global.ERR_FIELDNAME_NOEXIST;
         }
 
         private static SignedData GetSignedData(PdfReader reader, string name)

@@ -38,7 +38,7 @@ namespace PdfSealCtrl
 		[DispId(2)]
 		void Infosec_ClosePDF();
 		[DispId(3)]
-		int Infosec_SignSeal(string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string strImgPath, int isRsa, int isMulSign, int fileSize);
+		int Infosec_SignSeal(string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPosY, string strImgPath, int isRsa, int isMulSign, int fileSize);
 		[DispId(4)]
 		int Infosec_GetSealCount();
 		[DispId(5)]
@@ -58,7 +58,7 @@ namespace PdfSealCtrl
 		[DispId(12)]
 		string Infosec_GetPicFromSeal(string strSealData, ref int iRet);   //印章转换成图片
 		[DispId(13)]
-		int Infosec_SignPkcs7(string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string imgPath, int isRsa, int isMulSign, int fileSize);   //加盖PKCS7电子印章
+		int Infosec_SignPkcs7(string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPosY, string imgPath, int isRsa, int isMulSign, int fileSize);   //加盖PKCS7电子印章
 		[DispId(14)]
 		int Infosec_AddEdgeSeal(string strInPdfPath, string strOutPdfPath, string strSealData, string strCertData, int isRsa, int isPkcs7);   //加盖骑缝章
 		[DispId(15)]

@@ -131,14 +131,14 @@ namespace PdfSealCtrl
             return PDFSESignature.PdfIsOpened();
         }
 
-        public int Infosec_SignSeal( string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string imgPath, int isRsa, int isMulSign, int fileSize )
+        public int Infosec_SignSeal( string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPosY, string imgPath, int isRsa, int isMulSign, int fileSize )
         {
-            return PDFSESignature.SignSeal( strSignedPdfPath, strSignCert, iPage, iPosX, iPoxY, imgPath, isRsa,  isMulSign,  fileSize );
+            return PDFSESignature.SignSeal( strSignedPdfPath, strSignCert, iPage, iPosX, iPosY, imgPath, isRsa,  isMulSign,  fileSize );
         }
 
-        public int Infosec_SignPkcs7( string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPoxY, string imgPath, int isRsa, int isMulSign, int fileSize )
+        public int Infosec_SignPkcs7( string strSignedPdfPath, string strSignCert, int iPage, int iPosX, int iPosY, string imgPath, int isRsa, int isMulSign, int fileSize )
         {
-            return PDFSESignature.SignPkcs7( strSignedPdfPath, strSignCert, iPage, iPosX, iPoxY, imgPath, isRsa, isMulSign, fileSize );
+            return PDFSESignature.SignPkcs7( strSignedPdfPath, strSignCert, iPage, iPosX, iPosY, imgPath, isRsa, isMulSign, fileSize );
         }
 
         public int Infosec_GetSealCount()
